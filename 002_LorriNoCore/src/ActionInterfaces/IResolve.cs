@@ -1,0 +1,11 @@
+namespace LorriNo.Core.ActionInterfaces
+{
+    /// <summary>
+    /// Supplies a T on demand.
+    /// </summary>
+    public interface IResolve<T>
+    {
+        T Resolve();
+    }
+
+}

@@ -1,0 +1,23 @@
+using System;
+
+namespace LorriNo.Core.DataAccess
+{
+	public interface IDbProxy
+	{
+        bool IsLoaded
+        {
+            get;
+            set;
+        }
+
+        Type ObjectType
+        {
+            get;
+        }
+
+        /// <summary>
+        /// Gives the proxy the manager, type and id needed to load on first use.
+        /// </summary>
+        void SetObjectData(DataAccessManager manager, Type objectType, object objectId); 
+	}
+}

@@ -1,0 +1,205 @@
+namespace MultiTimer.Reports
+{
+	using System;
+	using System.Collections.Generic;
+	using System.Xml.Serialization;
+	using MultiTimer.Data;
+
+	using ReportBase;
+
+	/// <summary>
+	/// Groups the daily totals into calendar months, keeping each month's daily totals per super
+	/// task.
+	/// </summary>
+	public abstract class MonthlyReport : DailyReport
+	{
+		public class MonthlySuperTaskTotal
+		{
+			private List<DailySuperTaskTotal> _daylyTotals = new List<DailySuperTaskTotal>();
+			private SuperTaskReport.ReportSuperTask _superTask;
+			private TimeSpan _totalTime = TimeSpan.Zero;
+			private string _timeText;
+
+			public SuperTaskReport.ReportSuperTask SuperTask
+			{
+				get { return _superTask; }
+				set { _superTask = value; }
+			}
+
+			public TimeSpan TotalTime
+			{
+				get { return _totalTime; }
+				set { _totalTime = value; }
+			}
+
+			public string TimeText
+			{
+				get { return _timeText; }
+				set { _timeText = value; }
+			}
+
+			public IList<DailySuperTaskTotal> DailyTotals
+			{
+				get { return _daylyTotals; }
+			}
+		}
+
+		public class MonthTotal : ITaskTotals
+		{
+			private List<MonthlySuperTaskTotal> _superTasks = new List<MonthlySuperTaskTotal>();
+			private TimeSpan _totalTime = TimeSpan.Zero;
+			private string _timeText;
+
+			public IList<MonthlySuperTaskTotal> SuperTasks
+			{
+				get { return _superTasks; }
+			}
+
+			public TimeSpan TotalTime
+			{
+				get { return _totalTime; }
+				set { _totalTime = value; }
+			}
+
+			public string TimeText
+			{
+				get { return _timeText; }
+				set { _timeText = value; }
+			}
+
+			public DateTime Date
+			{
+				get;
+				set;
+			}
+
+			public string DateText
+			{
+				get;
+				set;
+			}
+
+			public TimeSpan TotalDuration
+			{
+				get { return TotalTime; }
+			}
+
+			public double TotalPrice
+			{
+				get { return 0; }
+			}
+
+			public bool HasEstimate
+			{
+				get { return false; }
+			}
+
+			public TimeSpan TotalEstimate
+			{
+				get { return TimeSpan.Zero; }
+			}
+		}
+
+		protected MonthlyReport(Repository repository, IReportSupport reportSupport)
+			: base(repository, reportSupport)
+		{
+		}
+
+		/// <summary>
+		/// Months appear in the order of their first day. Days arrive in ascending order, so months
+		/// are ascending too.
+		/// </summary>
+		private IList<MonthTotal> CalculateMonths(IList<DayTotal> Days)
+		{
+			List<MonthTotal> allMonths = new List<MonthTotal>();
+			Dictionary<DateTime, MonthTotal> m1 =
+				new Dictionary<DateTime, MonthTotal>();
+
+			foreach (DayTotal d in Days)
+			{
+				DateTime monthStart = new DateTime(d.Date.Year, d.Date.Month, 1);
+				MonthTotal temp;
+				if (!m1.TryGetValue(monthStart, out temp))
+				{
+					temp = new MonthTotal();
+					m1.Add(monthStart, temp);
+					allMonths.Add(temp);
+					temp.Date = monthStart;
+					// With five Ms the format gives the full month name, then the year.
+					temp.DateText = monthStart.ToString("MMMMM yyyy");
+				}
+
+				MergeDayIntoMonth(temp, d);
+			}
+			CalculateTotals(allMonths);
+			return allMonths;
+		}
+
+		/// <summary>
+		/// Totals are summed again from the daily totals rather than read from DayTotal.TotalTime.
+		/// The parameter holds months despite its name.
+		/// </summary>
+		private void CalculateTotals(List<MonthTotal> allWeeks)
+		{
+			foreach (MonthTotal w in allWeeks)
+			{
+				TimeSpan week = TimeSpan.Zero;
+				foreach (MonthlySuperTaskTotal s in w.SuperTasks)
+				{
+					TimeSpan superTask = TimeSpan.Zero;
+					foreach (DailySuperTaskTotal d in s.DailyTotals)
+					{
+						week += d.TotalTime;
+						superTask += d.TotalTime;
+					}
+					s.TotalTime = superTask;
+					s.TimeText = TSToString(superTask);
+				}
+				w.TotalTime = week;
+				w.TimeText = TSToString(week);
+			}
+		}
+
+		/// <summary>
+		/// Super tasks match by reference. A new one is appended in the order it first appears, not
+		/// sorted by name.
+		/// </summary>
+		private void MergeDayIntoMonth(MonthTotal month, DayTotal day)
+		{
+			
+			foreach (DailySuperTaskTotal d in day.SuperTasks)
+			{
+				bool mergeable = false;
+				foreach (MonthlySuperTaskTotal m in month.SuperTasks)
+				{
+					if (d.SuperTask == m.SuperTask)
+					{
+						m.DailyTotals.Add(d);
+						mergeable = true;
+						break;
+					}
+				}
+				if (!mergeable)
+				{
+					MonthlySuperTaskTotal nm = new MonthlySuperTaskTotal();
+					nm.DailyTotals.Add(d);
+					nm.SuperTask = d.SuperTask;
+					month.SuperTasks.Add(nm);
+				}
+			}
+		}
+
+		public override IEnumerable<IReportGroup> PrepareData(ReportParameters param)
+		{
+			return PrepareDataInternal(base.PrepareData(param));
+		}
+
+		private IEnumerable<IReportGroup> PrepareDataInternal(IEnumerable<IReportGroup> baseGroups)
+		{
+			foreach (ReportGroup<DayTotal> group in baseGroups)
+			{
+				yield return new ReportGroup<MonthTotal>(this, CalculateMonths(group.Items), group.Name);
+			}
+		}
+	}
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace MultiTimer
+{
+    public partial class TrialButton : Button
+    {
+        public TrialButton()
+        {
+            InitializeComponent();
+        }
+    }
+}
