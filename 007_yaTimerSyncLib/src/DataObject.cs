@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using LorriNo.Core.Properties;
 using System.Reflection;
 
 namespace yaTimerSyncLib

@@ -671,6 +671,16 @@ namespace LorriNo.Core.DataAccess
             }
         }
 
+        public IList<T> Select<T>(Type type)
+        {
+            return Select<T>(type, null, null, (IDictionary<string, object>)null);
+        }
+
+        public IList<object> Select(Type type, string where)
+        {
+            return Select(type, where, null);
+        }
+
         public IList<object> Select(Type type, string where, string order, params object[] parameters)
         {
             return Select<object>(type, where, order, parameters);
@@ -1594,6 +1604,13 @@ namespace LorriNo.Core.DataAccess
             {
                 _parameters = parametars;
                 return this;
+            }
+            public ISelectQuery Parameters(params object[] nameValuePairs)
+            {
+                var parameters = new Dictionary<string, object>();
+                for (int i = 0; i < nameValuePairs.Length; i += 2)
+                    parameters.Add((string)nameValuePairs[i], nameValuePairs[i + 1]);
+                return Parameters(parameters);
             }
             public ISelectQuery Fetch(string propertyName)
             {

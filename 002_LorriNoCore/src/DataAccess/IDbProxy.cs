@@ -20,4 +20,11 @@ namespace LorriNo.Core.DataAccess
         /// </summary>
         void SetObjectData(DataAccessManager manager, Type objectType, object objectId); 
 	}
+
+    /// <summary>
+    /// The container key under which the lazy-load proxy of T is registered.
+    /// </summary>
+    public interface IDbProxy<T> : IDbProxy
+    {
+    }
 }

@@ -12,6 +12,7 @@ namespace LorriNo.Core.DataAccess
         ISelectQuery Where(string where);
         ISelectQuery OrderBy(string orderBy);
         ISelectQuery Parameters(IDictionary<string, object> parameters);
+        ISelectQuery Parameters(params object[] nameValuePairs);
         ISelectQuery Fetch(string propertyName);
         IList<T> Execute<T>();
         int Count();

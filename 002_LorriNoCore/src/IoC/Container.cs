@@ -286,6 +286,11 @@ namespace LorriNo.Core.IoC
         /// <summary>
         /// Activates by concrete provider type; an unregistered type throws with no message.
         /// </summary>
+        public object GetProvider(Type providerType)
+        {
+            return GetProvider(providerType, null);
+        }
+
         public object GetProvider(Type providerType, IDictionary<string, object> parameters)
         {
             ProviderData provider;
@@ -541,6 +546,11 @@ namespace LorriNo.Core.IoC
         /// Activates every provider registered under the service; an unregistered service gives an
         /// empty list, not an error.
         /// </summary>
+        public IList<object> ActivateAll(Type service)
+        {
+            return ActivateAll(service, null);
+        }
+
         public IList<object> ActivateAll(Type service, IDictionary<string,object> parameters)
         {
             List<ProviderData> providerList;
@@ -555,6 +565,11 @@ namespace LorriNo.Core.IoC
             }
 
             return allInstances;
+        }
+
+        public IList<T> ActivateAll<T>()
+        {
+            return ActivateAll<T>(null);
         }
 
         public IList<T> ActivateAll<T>(IDictionary<string, object> parameters)

@@ -5,6 +5,8 @@ namespace LorriNo.Core.IoC
     /// </summary>
     public enum ReusePolicy
     {
-        SaveAndUseExisting, AlwaysCreateNew
+        SaveAndUseExisting, AlwaysCreateNew,
+        ReuseForEver = SaveAndUseExisting, Reuse = SaveAndUseExisting, Singleton = SaveAndUseExisting,
+        ForAllDependents = SaveAndUseExisting, DoNotReuse = AlwaysCreateNew
     }
 }

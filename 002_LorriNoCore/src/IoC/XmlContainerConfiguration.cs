@@ -95,6 +95,11 @@ namespace LorriNo.Core.IoC
             return null;
         }
 
+        public IDictionary<string, object> GetParametersFor(Type serviceOrProvider)
+        {
+            return null;
+        }
+
 
         public bool AutoRegisterAssemblies
         {
