@@ -152,6 +152,11 @@ namespace LorriNo.Wpf.Controls
 	}
 
 	/// <summary>
+	/// Runs when an item is clicked; returning true closes the dialog.
+	/// </summary>
+	public delegate bool TaskDialogAction(TaskDialog dialog, TaskDialogItem item);
+
+	/// <summary>
 	/// Элемент диалогового окна задачи
 	/// </summary>
 	public class TaskDialogItem

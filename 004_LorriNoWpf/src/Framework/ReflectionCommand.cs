@@ -16,6 +16,11 @@ namespace LorriNo.Wpf.Framework
 
         protected readonly object _target;
 
+        public ReflectionCommand(object target, MethodInfo execute)
+            : this(target, execute, null)
+        {
+        }
+
         public ReflectionCommand(object target, MethodInfo execute, PropertyInfo canExecute)
         {
             _target = target;

@@ -17,7 +17,6 @@ using LorriNo.Wpf.Reports.UI;
 using CyvaRio.Utils;
 using LorriNo.Core.IoC;
 using System.Windows.Controls;
-using LorriNo.Wpf.Controls.ClickOnceHelpers;
 using LorriNo.Wpf.Reports.DataExport;
 using System.Windows.Documents;
 using System.Windows.Threading;

@@ -1,0 +1,11 @@
+namespace LorriNo.Wpf.CommonDialogs
+{
+    public class OpenFileDialog : FileDialog
+    {
+        public OpenFileDialog() : base(new Microsoft.Win32.OpenFileDialog())
+        {
+        }
+
+        public bool CheckFileExists { get { return Dialog.CheckFileExists; } set { Dialog.CheckFileExists = value; } }
+    }
+}

@@ -1,0 +1,7 @@
+namespace LorriNo.Wpf.Framework
+{
+    public interface IScreenCoordinator
+    {
+        void Close(object screen);
+    }
+}
