@@ -32,7 +32,8 @@ namespace LorriNo.Wpf.Reports.UI
     {
         public enum RenderTarget
         {
-            Preview, Printer, Xps, Csv, Control
+            Preview, Printer, Xps, Csv, Control,
+            XPS = Xps
         }
 
         /// <summary>

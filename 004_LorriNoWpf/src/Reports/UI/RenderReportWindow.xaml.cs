@@ -1,6 +1,6 @@
 using System;
 using System.Windows;
-using LorriNo.Wpf.CustomChrome;
+using SelvevexWpf;
 
 namespace LorriNo.Wpf.Reports.UI
 {
