@@ -7,7 +7,6 @@ using LorriNo.Core.Utils;
 using CyvaRio.Utils;
 using System.Text;
 using System.IO;
-using LorriNo.Core.Data;
 using System.Net;
 using System.Reflection;
 using LorriNo.Wpf.Controls;

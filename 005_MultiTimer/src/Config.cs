@@ -29,7 +29,7 @@ namespace MultiTimer
         public readonly int Position;
         public readonly int FirstVersion;
         public readonly int? LastVersion;
-        public ConfigurationPropertyAttribute(int position, int firstVersion, int lastVersion)
+        public ConfigurationPropertyAttribute(int position, int firstVersion = 0, int lastVersion = -1)
         {
             this.Position = position;
             this.FirstVersion = firstVersion;

@@ -1,7 +1,6 @@
 using System;
 using LorriNo.Core.DataAccess;
 using System.Runtime.Serialization.Json;
-using LorriNo.Utilities;
 
 namespace MultiTimer
 {

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using MultiTimer.DomainModel;
 using LorriNo.Core.DataAccess;
 using LorriNo.Wpf.UIInterfaces;
 

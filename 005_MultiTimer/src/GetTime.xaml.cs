@@ -1,7 +1,7 @@
 using System;
 
 
-using MultiTimer.Utils;
+using LorriNo.Core.Utils;
 using System.Windows;
 using System.Windows.Controls;
 

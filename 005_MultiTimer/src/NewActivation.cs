@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using MultiTimer.Utils;
+using LorriNo.Core.Utils;
 using LorriNo.Wpf.Controls;
 using MultiTimer.Validators;
 using System.ComponentModel;

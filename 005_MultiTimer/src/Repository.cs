@@ -65,13 +65,13 @@ namespace MultiTimer
             Dictionary<string, object> parameters = new Dictionary<string, object>();
 
             // property is spliced into the SQL text as is, while each value goes through its own
-            // numbered parameter (value0, value1, ...).
+            // numbered parameter (:value0, :value1, ...).
             criteria.Append("(" + statusFilter + ") And (");
             for(int i=0; i<value.Length; i++)
             {
                 string paramName = "value" + i.ToString(CultureInfo.InvariantCulture);
                 criteria.Append(property + " = :" +paramName + " Or ");
-                parameters.Add(paramName,value[i]);
+                parameters.Add(":" + paramName, value[i]);
             }
             // Drops the trailing " Or " left by the last loop pass. With an empty value array this
             // instead cuts four characters off "And (", so callers must pass at least one value.
@@ -113,7 +113,7 @@ namespace MultiTimer
             ISelectQuery subQuery = _dataAccess.CreateSelectQuery(typeof(TimerActivation));
             subQuery = subQuery.Where("Flags = 2 And (StartTime >= :start And StartTime <= :end) ")
                 .Parameters(":start", start, ":end", end);
-            subQuery = subQuery.Fetch("Owner").OrderBy("StartTime");
+            subQuery = subQuery.Fetch("TimerId").OrderBy("StartTime");
             foreach (TimerActivation act in subQuery.Execute<TimerActivation>())
             {
                 // A task can have several activations of flag 2 in the range, and the set keeps
@@ -156,7 +156,7 @@ namespace MultiTimer
             ISelectQuery subQuery = _dataAccess.CreateSelectQuery(typeof(TimerActivation));
             subQuery = subQuery.Where("Flags = 3 And (StartTime >= :start And StartTime <= :end)")
                 .Parameters(":start", start, ":end", end);
-            subQuery = subQuery.Fetch("Owner").OrderBy("StartTime");
+            subQuery = subQuery.Fetch("TimerId").OrderBy("StartTime");
             foreach (TimerActivation act in subQuery.Execute<TimerActivation>())
             {
                 // Same two-step search as the completion one, with flag 3 and the Deleted state,

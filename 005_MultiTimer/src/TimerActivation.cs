@@ -2,7 +2,7 @@ using System;
 using System.Windows.Media;
 using System.ComponentModel;
 using MultiTimer.Validators;
-using MultiTimer.Utils;
+using LorriNo.Core.Utils;
 using System.Globalization;
 using LorriNo.Core.DataAccess;
 using LorriNo.Core.Sync;

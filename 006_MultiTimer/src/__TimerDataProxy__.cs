@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Media;
 using MultiTimer;
-using LorriNo.Core.Conditions;
 using LorriNo.Core.IoC;
 using LorriNo.Core.DataAccess;
 using LorriNo.Wpf.Basic;

@@ -3,10 +3,7 @@ namespace MultiTimer.Reports
 	using System;
 	using System.Collections.Generic;
 	using System.Xml.Serialization;
-	using MultiTimer.Data;
-	using MultiTimer.Dialogs;
 
-	using ReportBase;
 
 	/// <summary>
 	/// Turns super-task groups into one DayTotal per calendar day. Normal activations are split at
@@ -222,7 +219,7 @@ namespace MultiTimer.Reports
 						// nothing.
 						if (a.EndTime != null)
 						{
-							if (a.Type == TimerActivation.ActivationType.Normal)
+							if (a.Type == TimerActivation.ActivationType.Timer)
 							{
 								DateTime startDate = a.StartTime;
 								DateTime endDate = a.EndTime.Value;

@@ -3,9 +3,7 @@ namespace MultiTimer.Reports
 	using System;
 	using System.Collections.Generic;
 	using System.Xml.Serialization;
-	using MultiTimer.Data;
 
-	using ReportBase;
 
 	/// <summary>
 	/// Groups the daily totals into calendar months, keeping each month's daily totals per super

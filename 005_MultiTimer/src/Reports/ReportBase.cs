@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Windows;
 using System.Xml;
-using MultiTimer.Utils;
+using LorriNo.Core.Utils;
 using LorriNo.Wpf.Reports;
 using LorriNo.Wpf.Reports.Components;
 using LorriNo.Wpf.Reports.Markup;

@@ -3,9 +3,7 @@ namespace MultiTimer.Reports
 	using System.Collections.Generic;
 	using System.Xml.Serialization;
 
-	using MultiTimer.Data;
 
-	using ReportBase;
 
 	public class ReportCompletedTaskBill : TasksReport, IReport
 	{

@@ -1,9 +1,7 @@
 namespace MultiTimer.Reports
 {
 	using System.Xml.Serialization;
-	using MultiTimer.Data;
 
-	using ReportBase;
 
 	/// <summary>
 	/// Differs from ReportDailyDetailTimesheet only by the suffix on its name.

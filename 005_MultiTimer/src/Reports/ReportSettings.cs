@@ -1,5 +1,4 @@
 using LorriNo.Core.DataAccess;
-using LorriNo.Core.Configuration;
 namespace MultiTimer.Reports
 {
 	/// <summary>

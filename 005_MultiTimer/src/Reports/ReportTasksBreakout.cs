@@ -1,6 +1,3 @@
-using Aurelius.Drivers;
-using SelvevexLib;
-using Aurelius.Schema;
 
 namespace MultiTimer.Reports {
     /// <summary>

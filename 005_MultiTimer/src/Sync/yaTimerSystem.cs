@@ -4,7 +4,6 @@ using yaTimerSyncLib.Sync;
 using yaTimerSyncLib;
 using LorriNo.Core.DataAccess;
 using LorriNo.Core.IoC;
-using AltaLix.Common;
 
 namespace MultiTimer.Sync
 {

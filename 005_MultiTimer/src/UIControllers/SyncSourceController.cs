@@ -3,11 +3,9 @@ using yaTimerSyncLib;
 using System.Windows;
 using LorriNo.Core.IoC;
 using MultiTimer.Sync;
-using AltaLix.Common;
 using CyvaRio.Utils;
 using yaTimerSyncLib.Sync;
 using LorriNo.Core.ActionInterfaces;
-using AltaLix.Common.UIControllers;
 using System;
 
 namespace MultiTimer.UIControllers

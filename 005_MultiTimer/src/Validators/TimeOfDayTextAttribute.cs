@@ -1,7 +1,7 @@
 using System;
 using LorriNo.Core.DataAccess;
 
-using MultiTimer.Utils;
+using LorriNo.Core.Utils;
 using System.Globalization;
 
 namespace MultiTimer.Validators
