@@ -32,7 +32,7 @@ namespace MultiTimer
             /// includeNone is set, (None) is at index 1. The result is an ObservableCollection, so
             /// items added later (inactive records) show up in bound combos.
             /// </summary>
-            public static IList<NoneAndAllWrapper> GetList(System.Collections.IList innerObjectsList, bool includeNone)
+            public static IList<NoneAndAllWrapper> GetList(System.Collections.IEnumerable innerObjectsList, bool includeNone)
             {
                 ObservableCollection<NoneAndAllWrapper> list = new ObservableCollection<NoneAndAllWrapper>();
                 list.Add(new NoneAndAllWrapper(null, true));
@@ -44,7 +44,7 @@ namespace MultiTimer
                 return list;
             }
 
-            public static void AddToList(IList<NoneAndAllWrapper> list, System.Collections.IList innerObjectsList)
+            public static void AddToList(IList<NoneAndAllWrapper> list, System.Collections.IEnumerable innerObjectsList)
             {
                 foreach (object obj in innerObjectsList)
                     list.Add(new NoneAndAllWrapper(obj, false));
@@ -177,8 +177,8 @@ namespace MultiTimer
                 {
                     _namedRangesCombo.SelectedItem = AllNamedRanges[AllNamedRanges.Length - 1];
                     _specifyRangeCheck.IsChecked = true;
-                    _startTime.Value = loaded.TimeRange.StartTime;
-                    _endTime.Value = loaded.TimeRange.EndTime;
+                    _startTime.SelectedDate = loaded.TimeRange.StartTime;
+                    _endTime.SelectedDate = loaded.TimeRange.EndTime;
                 }
                 else
                 {
@@ -381,8 +381,8 @@ namespace MultiTimer
                 return;
 
             NamedTimeRange newRange = (NamedTimeRange)e.AddedItems[0];
-            _startTime.Value = newRange.StartTime;
-            _endTime.Value = newRange.EndTime;
+            _startTime.SelectedDate = newRange.StartTime;
+            _endTime.SelectedDate = newRange.EndTime;
         }
 
         void PageSetup_Click(object sender, RoutedEventArgs e)
@@ -501,9 +501,9 @@ namespace MultiTimer
                 if (!_namedTimeRangeCheck.IsChecked.GetValueOrDefault())
                 {
                     if (_startTime != null && _endTime != null &&
-                        _startTime.Value.HasValue && _endTime.Value.HasValue)
+                        _startTime.SelectedDate.HasValue && _endTime.SelectedDate.HasValue)
                     {
-                        if (_startTime.Value.Value > _endTime.Value.Value)
+                        if (_startTime.SelectedDate.Value > _endTime.SelectedDate.Value)
                         {
                             this.OpenErrorPopup(_startTime, null, false, false, "Start time is after end time", "Please correct the time range and try again", false);
                             return;
@@ -721,7 +721,7 @@ namespace MultiTimer
             {
                 return (_namedTimeRangeCheck.IsChecked.GetValueOrDefault())
                     ? (NamedTimeRange)_namedRangesCombo.SelectedItem
-                    : _namedRanges.FromDates(_startTime.Value, _endTime.Value);
+                    : _namedRanges.FromDates(_startTime.SelectedDate, _endTime.SelectedDate);
             }
         }
 
