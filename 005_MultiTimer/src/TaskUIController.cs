@@ -38,12 +38,25 @@ namespace MultiTimer
         /// <summary>
         /// One group of the task list; Key is null, a ColorHelper or a DbId.
         /// </summary>
-        public class TaskGroup
+        public class TaskGroup : INotifyPropertyChanged
         {
+            private bool _isOpen;
+
             public string Name { get; set; }
             public object Key { get; set; }
-            public bool IsOpen { get; set; }
             public ObservableCollection<TimerData> Tasks { get; private set; }
+            public event PropertyChangedEventHandler PropertyChanged;
+
+            public bool IsOpen
+            {
+                get { return _isOpen; }
+                set
+                {
+                    _isOpen = value;
+                    if (PropertyChanged != null)
+                        PropertyChanged(this, new PropertyChangedEventArgs("IsOpen"));
+                }
+            }
 
             public TaskGroup()
             {

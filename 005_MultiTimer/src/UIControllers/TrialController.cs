@@ -60,6 +60,9 @@ namespace MultiTimer.UIControllers
         public bool IsTrial 
         { get { return _isTrial; } }
         
+        public string FullVersionString
+        { get { return "Version " + ApplicationData.VersionName; } }
+
         public bool IsOneLastTime
         { get {return !ApplicationData.OneMoreTime; } }
 
