@@ -191,7 +191,7 @@ namespace MultiTimer
         /// back unchanged. Example: "a|b^p" becomes "a^pb^^p".
         /// </summary>
         private static string Escape(string src) { return src.Replace("^", "^^").Replace("|", "^p"); }
-        private static string Unescape(string src) { return src.Replace("^p", "|").Replace("^^", "^"); }
+        private static string Unescape(string src) { return System.Text.RegularExpressions.Regex.Replace(src, @"\^(.)", m => m.Groups[1].Value == "p" ? "|" : m.Groups[1].Value); }
     }
 
     /// <summary>

@@ -1,0 +1,159 @@
+using System;
+using System.CodeDom.Compiler;
+using System.IO;
+using LorriNo.Core;
+using Microsoft.CSharp;
+using MultiTimer;
+using MultiTimer.Reports;
+using MultiTimer.Validators;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// ApplicationData finds its files and its portable configuration beside the program's entry
+    /// assembly; the test host has none, so each scenario runs in an application domain whose
+    /// entry assembly is a small host that calls it.
+    /// </summary>
+    public static class EntryHost
+    {
+        const string Source = @"public static class Host { public static int Main(string[] args) {
+            System.Type.GetType(args[0]).GetMethod(args[1]).Invoke(null, new object[] { args[2] }); return 0; } }";
+
+        public static void Run(string scenario, string folder)
+        {
+            string host = Path.Combine(folder, "Host.exe");
+            var result = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { GenerateExecutable = true, OutputAssembly = host }, Source);
+            Assert.False(result.Errors.HasErrors);
+            AppDomain domain = AppDomain.CreateDomain(scenario, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+            try
+            {
+                domain.ExecuteAssembly(host, new[] { typeof(ProgramTests).AssemblyQualifiedName, scenario, folder });
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+    }
+
+    public class ProgramTests : IDisposable
+    {
+        readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+
+        public ProgramTests()
+        {
+            Directory.CreateDirectory(_folder);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_folder, true);
+        }
+
+        static string NewAppName()
+        {
+            return "yaTimerTest" + Guid.NewGuid().ToString("N");
+        }
+
+        [Fact]
+        public void AFreshInstallWithoutTheInstallersIdIsAnExpiredTrial()
+        {
+            EntryHost.Run(nameof(FreshInstall), _folder);
+        }
+
+        public static void FreshInstall(string folder)
+        {
+            ApplicationData.ApplicationName = NewAppName();
+
+            Assert.True(ApplicationData.IsTrial);
+            Assert.True(ApplicationData.HasExpired);
+            Assert.False(ApplicationData.ActivateNewCode("not-a-code"));
+            Assert.False(ApplicationData.ActivateNewCode(null));
+            Assert.True(ApplicationData.HasExpired);
+            Assert.False(ApplicationData.PrepeareExternal(folder));
+        }
+
+        [Fact]
+        public void SettingsPersistInTheRegistry()
+        {
+            EntryHost.Run(nameof(RegistrySettings), _folder);
+        }
+
+        public static void RegistrySettings(string folder)
+        {
+            string name = NewAppName();
+            ApplicationData.ApplicationName = name;
+            Assert.False(ApplicationData.IsExternal);
+            ApplicationData.CloseAction = CloseAndMinimizeAction.TrayIcon;
+            ApplicationData.AskForCommentOn = 2;
+
+            ApplicationData.ApplicationName = name;
+
+            Assert.Equal(CloseAndMinimizeAction.TrayIcon, ApplicationData.CloseAction);
+            Assert.True(ApplicationData.AskForCommentOnStop);
+            Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\LorriNo", true).DeleteSubKeyTree(name);
+        }
+
+        [Fact]
+        public void APortableCopyKeepsItsSettingsInItsXmlFile()
+        {
+            EntryHost.Run(nameof(PortableSettings), _folder);
+        }
+
+        public static void PortableSettings(string folder)
+        {
+            string name = NewAppName();
+            string file = Path.Combine(folder, name + ".external");
+            File.WriteAllText(file, "<" + name + "><key /></" + name + ">");
+
+            ApplicationData.ApplicationName = name;
+            ApplicationData.CloseAction = CloseAndMinimizeAction.Minimize;
+
+            Assert.True(ApplicationData.IsExternal);
+            Assert.Equal(folder, ApplicationData.FilesLocation);
+            Assert.Contains("<CloseAction>Minimize</CloseAction>", File.ReadAllText(file));
+            Assert.False(ApplicationData.ActivateNewCode("ABCDE-ABCDE-ABCDE-ABCDE-ABCDE"));
+            ApplicationData.ApplicationName = name;
+            Assert.Equal(CloseAndMinimizeAction.Minimize, ApplicationData.CloseAction);
+        }
+
+        [Fact]
+        public void SavedSettingsSurviveTheirTextForm()
+        {
+            var settings = new CustomReportSettings("Page $:Report.CurrentPageNumber;", "a|b", "^p^", "", "bottom", "", "Title", "$ReportName",
+                "logo.png", 96, 48, true, false, true, true, 2, 1, true, true, 1, 15, 2.5);
+
+            var text = settings.ToInvariantString();
+            var parsed = CustomReportSettings.Parse(text);
+
+            Assert.Equal(text, parsed.ToInvariantString());
+            Assert.Equal("a|b", parsed.TopCenterText);
+            Assert.Equal("^p^", parsed.TopRightText);
+            Assert.Equal(2.5, parsed.IgnoreUnderMinutes);
+            Assert.Throws<FormatException>(() => CustomReportSettings.Parse("4;too|few"));
+        }
+
+        class Edited
+        {
+            [DurationText] public string Duration { get; set; }
+            [TimeOfDayText(AllowNull = true)] public string Start { get; set; }
+            [FileName(AllowEmpty = true)] public string Sound { get; set; }
+        }
+
+        [Fact]
+        public void TheValidatorsOfAPropertyReportItsErrors()
+        {
+            var duration = PropertyValidation.GetValidator(typeof(Edited).GetProperty("Duration"));
+            var start = PropertyValidation.GetValidator(typeof(Edited).GetProperty("Start"));
+            var sound = PropertyValidation.GetValidator(typeof(Edited).GetProperty("Sound"));
+
+            Assert.Null(duration(null, "1:30:00"));
+            Assert.NotNull(duration(null, "soon"));
+            Assert.Null(start(null, ""));
+            Assert.NotNull(start(null, "25:99"));
+            Assert.Null(sound(null, ""));
+            Assert.Equal("File does not exist", sound(null, "/no/such/file.wav"));
+        }
+    }
+}
