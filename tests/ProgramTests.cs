@@ -20,7 +20,7 @@ namespace Tests
         const string Source = @"public static class Host { public static int Main(string[] args) {
             System.Type.GetType(args[0]).GetMethod(args[1]).Invoke(null, new object[] { args[2] }); return 0; } }";
 
-        public static void Run(string scenario, string folder)
+        public static void Run(Type type, string scenario, string folder)
         {
             string host = Path.Combine(folder, "Host.exe");
             var result = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { GenerateExecutable = true, OutputAssembly = host }, Source);
@@ -28,7 +28,7 @@ namespace Tests
             AppDomain domain = AppDomain.CreateDomain(scenario, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
             try
             {
-                domain.ExecuteAssembly(host, new[] { typeof(ProgramTests).AssemblyQualifiedName, scenario, folder });
+                domain.ExecuteAssembly(host, new[] { type.AssemblyQualifiedName, scenario, folder });
             }
             finally
             {
@@ -59,7 +59,7 @@ namespace Tests
         [Fact]
         public void AFreshInstallWithoutTheInstallersIdIsAnExpiredTrial()
         {
-            EntryHost.Run(nameof(FreshInstall), _folder);
+            EntryHost.Run(typeof(ProgramTests), nameof(FreshInstall), _folder);
         }
 
         public static void FreshInstall(string folder)
@@ -77,7 +77,7 @@ namespace Tests
         [Fact]
         public void SettingsPersistInTheRegistry()
         {
-            EntryHost.Run(nameof(RegistrySettings), _folder);
+            EntryHost.Run(typeof(ProgramTests), nameof(RegistrySettings), _folder);
         }
 
         public static void RegistrySettings(string folder)
@@ -98,7 +98,7 @@ namespace Tests
         [Fact]
         public void APortableCopyKeepsItsSettingsInItsXmlFile()
         {
-            EntryHost.Run(nameof(PortableSettings), _folder);
+            EntryHost.Run(typeof(ProgramTests), nameof(PortableSettings), _folder);
         }
 
         public static void PortableSettings(string folder)
