@@ -129,11 +129,14 @@ namespace MultiTimer.Reports
             foreach (TimerActivation activation in task.Activations.OrderBy(a => a.StartTime))
             {
                 TimeSpan duration = TimeSpan.Zero, effective = TimeSpan.Zero;
+                // What a timing spans: a timer its running time, any other timing only its start.
+                DateTime from = activation.StartTime, to = activation.StartTime;
                 switch (activation.Type)
                 {
                     case TimerActivation.ActivationType.Timer:
                         duration = activation.Duration ?? now - DateTimeUtil.TruncateToSeconds(activation.StartTime);
                         effective = Round(duration, Settings);
+                        to = from + duration;
                         break;
                     case TimerActivation.ActivationType.Preset:
                     case TimerActivation.ActivationType.Adjustment:
@@ -145,10 +148,23 @@ namespace MultiTimer.Reports
                 }
                 total += effective;
                 sinceReset += effective;
-                if (FilterActivationByTime
-                    && (param.FilterStartTime.HasValue && activation.StartTime < param.FilterStartTime.Value
-                        || param.FilterEndTime.HasValue && activation.StartTime >= param.FilterEndTime.Value))
-                    continue;
+                if (FilterActivationByTime)
+                {
+                    // A timing that overlaps the range is kept, and only its part inside the range
+                    // counts; one that merely touches the range's start is not.
+                    if (param.FilterStartTime.HasValue && param.FilterStartTime.Value > from)
+                        from = param.FilterStartTime.Value;
+                    if (param.FilterEndTime.HasValue && param.FilterEndTime.Value < to)
+                        to = param.FilterEndTime.Value;
+                    if (from > to || from == to && from != activation.StartTime
+                        || param.FilterEndTime.HasValue && activation.StartTime >= param.FilterEndTime.Value)
+                        continue;
+                    if (activation.Type == TimerActivation.ActivationType.Timer)
+                    {
+                        duration = to - from;
+                        effective = Round(duration, Settings);
+                    }
+                }
                 reportTask.Activations.Add(new ReportActivation(reportTask, this)
                 {
                     Type = activation.Type,
@@ -201,7 +217,6 @@ namespace MultiTimer.Reports
             public ProjectData Project { get { return _task.Project; } }
             public bool NotBillable { get { return _task.NotBillable; } }
             public ColorHelper Color { get { return _task.Color; } }
-            public string Comment { get { return _task.Comment; } }
             public IList<ReportActivation> Activations { get { return _activations; } }
 
             public TimeSpan TotalDuration
@@ -253,7 +268,6 @@ namespace MultiTimer.Reports
             public string Comment { get; set; }
 
             public string DurationText { get { return _owner.TSToString(Duration); } }
-            public string TotalText { get { return _owner.TSToString(Total); } }
             public string SinceResetText { get { return _owner.TSToString(SinceReset); } }
             public string EffectiveTimeText { get { return _owner.TSToString(EffectiveTime); } }
         }

@@ -28,6 +28,7 @@ namespace LorriNo.Wpf.Reports.Components
 
         private ShowOn _showOn;
         private ReportVisual _content;
+        private int _moves;
        
         public ShowOn ShowOn
         {
@@ -40,6 +41,15 @@ namespace LorriNo.Wpf.Reports.Components
         {
             get { return _content; }
             set { _content = value; }
+        }
+
+        /// <summary>
+        /// How often a resume position has moved on; a page after which it is the same placed
+        /// nothing.
+        /// </summary>
+        public int Moves
+        {
+            get { return _moves; }
         }
 
         public bool IsVisible
@@ -131,6 +141,10 @@ namespace LorriNo.Wpf.Reports.Components
                 positions = new Dictionary<object, int>();
                 _dataContextPositions.Add(visual, positions);
             }
+            int old;
+            positions.TryGetValue(data, out old);
+            if (old != position)
+                _moves++;
             positions[data] = position;
         }
 

@@ -16,7 +16,6 @@ namespace LorriNo.Wpf.Reports.Renderer
         private readonly Report _report;
         private readonly Size _pageSize;
         private IRenderProgress _progress;
-        private double _pageProgress;
 
         public ReportRenderer(Report report, Size pageSize)
         {
@@ -29,7 +28,6 @@ namespace LorriNo.Wpf.Reports.Renderer
         /// </summary>
         public bool ReportProgress(double percent)
         {
-            _pageProgress = Math.Max(_pageProgress, percent);
             return _progress == null || _progress.ReportProgress(percent);
         }
 
@@ -67,24 +65,22 @@ namespace LorriNo.Wpf.Reports.Renderer
         }
 
         /// <summary>
-        /// Stops when the report has no more data, or after a page that got no further than the
-        /// page before it (content that never fits would otherwise give pages forever).
+        /// Stops when the report has no more data, or after a page that placed nothing of the
+        /// content (content that never fits would otherwise give pages forever).
         /// </summary>
         private void RenderPass(Func<IDrawingContext> openPage, int maxPages)
         {
             _report.Reset();
-            double reached = -1;
             for (int pages = 0; _report.HasMoreData && pages < maxPages; pages++)
             {
-                _pageProgress = -1;
+                int moves = _report.Content.Moves;
                 IDrawingContext dc = openPage();
                 // Fills the printable area so the page's bounds are the whole page, not its ink.
                 dc.DrawRectangle(Brushes.Transparent, null, new Rect(_report.PrintableSize));
                 _report.RenderPage(this, dc);
                 dc.Close();
-                if (_pageProgress <= reached)
+                if (_report.Content.Moves == moves)
                     break;
-                reached = _pageProgress;
             }
         }
     }

@@ -10,11 +10,16 @@ namespace LorriNo.Wpf.Reports.UI
     /// </summary>
     public class PageSettings
     {
+        /// <summary>
+        /// The default paper, and the one the page setup dialog calls A4.
+        /// </summary>
+        public static readonly Size A4 = new Size(8.27 * 96, 11.69 * 96);
+
         public Thickness Margin { get; set; } = new Thickness(48);
         public bool Landscape { get; set; }
         public bool ShowPrintDialogBeforePreview { get; set; }
         public bool UseDefaultPrinter { get; set; } = true;
-        public Size PaperSize { get; set; } = new Size(796.8, 1123.2);
+        public Size PaperSize { get; set; } = A4;
 
         public override string ToString()
         {

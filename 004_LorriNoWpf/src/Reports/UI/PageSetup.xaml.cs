@@ -15,7 +15,7 @@ namespace LorriNo.Wpf.Reports.UI
         private readonly PrintingUIController _controller;
         private readonly List<KeyValuePair<string, Size>> _papers = new List<KeyValuePair<string, Size>>
         {
-            new KeyValuePair<string, Size>("A4", new Size(8.27 * Inch, 11.69 * Inch)),
+            new KeyValuePair<string, Size>("A4", PageSettings.A4),
             new KeyValuePair<string, Size>("A5", new Size(5.83 * Inch, 8.27 * Inch)),
             new KeyValuePair<string, Size>("Letter", new Size(8.5 * Inch, 11 * Inch)),
             new KeyValuePair<string, Size>("Legal", new Size(8.5 * Inch, 14 * Inch))
