@@ -68,7 +68,7 @@ namespace MultiTimer
         private readonly ITaskNotifications _notifications;
         private readonly IFactory<IObjectEditor<TimerData>> _editorFactory;
         private readonly IFactory<SelectReport> _selectReportFactory;
-        private readonly ObservableCollection<TimerData> _activeTasks;
+        private readonly ObservableCollection<TimerData> _activeTasks = new ObservableCollection<TimerData>();
         private readonly ObservableCollection<TimerData> _runningTasks = new ObservableCollection<TimerData>();
         private readonly ObservableCollection<TaskGroup> _groups = new ObservableCollection<TaskGroup>();
         private readonly List<TaskGroupDescription> _groupingOptions = new List<TaskGroupDescription>
@@ -89,13 +89,7 @@ namespace MultiTimer
             _editorFactory = editorFactory;
             _selectReportFactory = selectReportFactory;
 
-            _activeTasks = new ObservableCollection<TimerData>(repository.FindReadyTimers());
-            foreach (TimerData task in _activeTasks)
-            {
-                task.LoadActivations();
-                if (task.Running)
-                    _runningTasks.Add(task);
-            }
+            LoadTasks();
 
             notifications.TaskCreated += TaskChanged;
             notifications.TaskEdited += TaskChanged;
@@ -139,6 +133,22 @@ namespace MultiTimer
         #region Keeping the lists current
 
         /// <summary>
+        /// Fills both lists from the repository, e.g. after a sync, which notifies nobody.
+        /// </summary>
+        private void LoadTasks()
+        {
+            _activeTasks.Clear();
+            _runningTasks.Clear();
+            foreach (TimerData task in _repository.FindReadyTimers())
+            {
+                task.LoadActivations();
+                _activeTasks.Add(task);
+                if (task.Running)
+                    _runningTasks.Add(task);
+            }
+        }
+
+        /// <summary>
         /// A task that was created, edited, completed or deleted joins or leaves the active list.
         /// </summary>
         private void TaskChanged(TimerData task)
@@ -162,7 +172,7 @@ namespace MultiTimer
 
         private void TaskRunningChanged(TimerData task)
         {
-            if (task.Running && _activeTasks.Contains(task))
+            if (task.Running)
             {
                 if (!_runningTasks.Contains(task))
                     _runningTasks.Add(task);
@@ -352,10 +362,11 @@ namespace MultiTimer
         }
 
         /// <summary>
-        /// Groups the active tasks; null ungroups and gives null.
+        /// Reloads the tasks, then groups them; null ungroups and gives null.
         /// </summary>
         public IEnumerable GetGroups(TaskGroupDescription grouping)
         {
+            LoadTasks();
             _currentGrouping = grouping;
             _groups.Clear();
             if (grouping == null)

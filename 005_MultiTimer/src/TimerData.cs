@@ -127,8 +127,8 @@ namespace MultiTimer
             TimerActivation running = _currentActivation;
             if (running == null)
                 return;
-            running.EndTime = stopTime < running.StartTime ? running.StartTime : stopTime;
             _currentActivation = null;
+            running.EndTime = stopTime < running.StartTime ? running.StartTime : stopTime;
             _updates.UnregisterForUpdate(this);
             SaveActivation(running);
             RecalcTimes();
@@ -160,6 +160,7 @@ namespace MultiTimer
             TimerActivation running = _currentActivation;
             if (running != null)
             {
+                _currentActivation = null;
                 running.EndTime = now;
                 SaveActivation(running);
             }
@@ -413,6 +414,8 @@ namespace MultiTimer
             RecalcTimes();
             if (wasRunning != Running)
                 Notify(n => { if (Running) n.NotifyTaskStarted(this); else n.NotifyTaskStopped(this); });
+            ClearRollback();
+            Notify(n => n.NotifyTaskEdited(this));
         }
 
         public virtual void ClearRollback()
@@ -553,8 +556,7 @@ namespace MultiTimer
                 _complete = value;
                 OnPropertyChanged("Complete");
                 RecalcTimes();
-                if (value)
-                    Notify(n => n.NotifyTaskCompleted(this));
+                Notify(n => n.NotifyTaskCompleted(this));
             }
         }
 
@@ -578,8 +580,7 @@ namespace MultiTimer
                 _deleted = value;
                 OnPropertyChanged("Deleted");
                 RecalcTimes();
-                if (value)
-                    Notify(n => n.NotifyTaskDeleted(this));
+                Notify(n => n.NotifyTaskDeleted(this));
             }
         }
 

@@ -700,8 +700,8 @@ namespace MultiTimer
             }
 
             // When no check has ever been made, LastUpdateCheck is null and the default date
-            // applies. An update check then runs.
-            if (ApplicationData.LastUpdateCheck.GetValueOrDefault().AddDays(ApplicationData.UpdateFreq) <= DateTime.Now)
+            // applies. An update check then runs, unless the options turned automatic checks off.
+            if (ApplicationData.AutoUpdateEnabled && ApplicationData.LastUpdateCheck.GetValueOrDefault().AddDays(ApplicationData.UpdateFreq) <= DateTime.Now)
             {
                 UpdatesController update = new UpdatesController(this._status);
                 update.CheckForUpdates(false);

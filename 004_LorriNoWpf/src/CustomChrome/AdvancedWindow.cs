@@ -3,23 +3,20 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using System.Windows.Media;
 
 namespace LorriNo.Wpf.CustomChrome
 {
     /// <summary>
-    /// A window whose template (Themes/Generic.xaml) adds an application-menu button and scales
-    /// the content by ZoomScale; Ctrl and the mouse wheel zoom.
+    /// A window whose template (Themes/Generic.xaml) adds an application-menu button; Ctrl and
+    /// the mouse wheel set ZoomScale, which the window's content applies where it chooses.
     /// </summary>
     [TemplatePart(Name = "PART_ApplicationMenuButton", Type = typeof(ButtonBase))]
-    [TemplatePart(Name = "PART_Content", Type = typeof(FrameworkElement))]
     public class AdvancedWindow : Window
     {
         public static readonly DependencyProperty ZoomScaleProperty = DependencyProperty.Register(
             "ZoomScale", typeof(double), typeof(AdvancedWindow),
             new FrameworkPropertyMetadata(1.0, (d, e) => ((AdvancedWindow)d).OnZoomScaleChanged()));
 
-        private readonly ScaleTransform _zoom = new ScaleTransform();
         private AdvancedMenu _applicationMenu;
 
         static AdvancedWindow()
@@ -37,7 +34,6 @@ namespace LorriNo.Wpf.CustomChrome
 
         private void OnZoomScaleChanged()
         {
-            _zoom.ScaleX = _zoom.ScaleY = ZoomScale;
             if (ZoomScaleChanged != null)
                 ZoomScaleChanged(this, EventArgs.Empty);
         }
@@ -45,9 +41,6 @@ namespace LorriNo.Wpf.CustomChrome
         public override void OnApplyTemplate()
         {
             base.OnApplyTemplate();
-            FrameworkElement content = GetTemplateChild("PART_Content") as FrameworkElement;
-            if (content != null)
-                content.LayoutTransform = _zoom;
             ButtonBase menuButton = GetTemplateChild("PART_ApplicationMenuButton") as ButtonBase;
             if (menuButton != null)
                 menuButton.Click += (sender, e) => ShowApplicationMenu((UIElement)sender);
