@@ -28,8 +28,6 @@ namespace MultiTimer
             foreach (char c in value)
             {
                 int digit = Int32.Parse(c.ToString(), NumberStyles.HexNumber);
-                if (digit >= radix)
-                    throw new FormatException("Not a base " + radix + " number: " + value);
                 _value = _value * radix + digit;
             }
         }

@@ -23,7 +23,7 @@ namespace MultiTimer
         /// </summary>
         public override bool IsInUse()
         {
-            return Repository.IsClientInUse(DbId);
+            return _repository.IsClientInUse(DbId);
         }
     }
 }

@@ -10,7 +10,7 @@ namespace MultiTimer
     /// </summary>
     public abstract class LookupData : SynchronizableObjectBase, INotifyPropertyChanged, ILookupObject, ISupportIsInUse
     {
-        protected readonly Repository Repository;
+        protected readonly Repository _repository;
 
         /// <summary>
         /// -1 marks an entry not yet stored.
@@ -22,7 +22,7 @@ namespace MultiTimer
 
         protected LookupData(Repository repository)
         {
-            Repository = repository;
+            _repository = repository;
         }
 
         public override string ToString()

@@ -23,7 +23,7 @@ namespace MultiTimer
         /// </summary>
         public override bool IsInUse()
         {
-            return Repository.IsProjectInUse(DbId);
+            return _repository.IsProjectInUse(DbId);
         }
     }
 }

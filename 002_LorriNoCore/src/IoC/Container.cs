@@ -286,11 +286,6 @@ namespace LorriNo.Core.IoC
         /// <summary>
         /// Activates by concrete provider type; an unregistered type throws with no message.
         /// </summary>
-        public object GetProvider(Type providerType)
-        {
-            return GetProvider(providerType, null);
-        }
-
         public object GetProvider(Type providerType, IDictionary<string, object> parameters)
         {
             ProviderData provider;
@@ -299,6 +294,11 @@ namespace LorriNo.Core.IoC
                 throw new Exception();
 
             return InternalActivate(null, provider, parameters);
+        }
+
+        public object GetProvider(Type providerType)
+        {
+            return GetProvider(providerType, null);
         }
 
         /// <summary>
@@ -546,11 +546,6 @@ namespace LorriNo.Core.IoC
         /// Activates every provider registered under the service; an unregistered service gives an
         /// empty list, not an error.
         /// </summary>
-        public IList<object> ActivateAll(Type service)
-        {
-            return ActivateAll(service, null);
-        }
-
         public IList<object> ActivateAll(Type service, IDictionary<string,object> parameters)
         {
             List<ProviderData> providerList;
@@ -565,6 +560,11 @@ namespace LorriNo.Core.IoC
             }
 
             return allInstances;
+        }
+
+        public IList<object> ActivateAll(Type service)
+        {
+            return ActivateAll(service, null);
         }
 
         public IList<T> ActivateAll<T>()

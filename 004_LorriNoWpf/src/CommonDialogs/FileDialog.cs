@@ -8,20 +8,20 @@ namespace LorriNo.Wpf.CommonDialogs
     /// </summary>
     public abstract class FileDialog
     {
-        protected readonly Microsoft.Win32.FileDialog Dialog;
+        protected readonly Microsoft.Win32.FileDialog _dialog;
 
         protected FileDialog(Microsoft.Win32.FileDialog dialog)
         {
-            Dialog = dialog;
+            _dialog = dialog;
         }
 
-        public string Filter { get { return Dialog.Filter; } set { Dialog.Filter = value; } }
-        public string DefaultExt { get { return Dialog.DefaultExt; } set { Dialog.DefaultExt = value; } }
-        public string FileName { get { return Dialog.FileName; } set { Dialog.FileName = value; } }
+        public string Filter { get { return _dialog.Filter; } set { _dialog.Filter = value; } }
+        public string DefaultExt { get { return _dialog.DefaultExt; } set { _dialog.DefaultExt = value; } }
+        public string FileName { get { return _dialog.FileName; } set { _dialog.FileName = value; } }
 
         public bool? ShowDialog(Window owner)
         {
-            return Dialog.ShowDialog(owner);
+            return _dialog.ShowDialog(owner);
         }
     }
 }

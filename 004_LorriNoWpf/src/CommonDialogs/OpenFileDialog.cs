@@ -6,6 +6,6 @@ namespace LorriNo.Wpf.CommonDialogs
         {
         }
 
-        public bool CheckFileExists { get { return Dialog.CheckFileExists; } set { Dialog.CheckFileExists = value; } }
+        public bool CheckFileExists { get { return _dialog.CheckFileExists; } set { _dialog.CheckFileExists = value; } }
     }
 }

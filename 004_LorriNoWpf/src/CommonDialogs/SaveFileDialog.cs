@@ -6,11 +6,11 @@ namespace LorriNo.Wpf.CommonDialogs
         {
         }
 
-        public string Title { get { return Dialog.Title; } set { Dialog.Title = value; } }
+        public string Title { get { return _dialog.Title; } set { _dialog.Title = value; } }
 
         /// <summary>
         /// 1-based, like the Win32 dialog's.
         /// </summary>
-        public int FilterIndex { get { return Dialog.FilterIndex; } set { Dialog.FilterIndex = value; } }
+        public int FilterIndex { get { return _dialog.FilterIndex; } set { _dialog.FilterIndex = value; } }
     }
 }

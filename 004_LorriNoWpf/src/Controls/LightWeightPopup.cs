@@ -21,11 +21,6 @@ namespace LorriNo.Wpf.Controls
             ((UIElement)d).AddHandler(LoadEvent, handler);
         }
 
-        public static void RemoveLoadHandler(DependencyObject d, RoutedEventHandler handler)
-        {
-            ((UIElement)d).RemoveHandler(LoadEvent, handler);
-        }
-
         private static Popup _popup;
         private static DispatcherTimer _closeTimer;
 

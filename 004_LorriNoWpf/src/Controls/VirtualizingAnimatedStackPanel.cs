@@ -31,12 +31,6 @@ namespace LorriNo.Wpf.Controls
             }
         }
 
-        public TimeSpan AnimationLength
-        {
-            get { return _animationLength; }
-            set { _animationLength = value; }
-        }
-
         private int ItemCount
         {
             get

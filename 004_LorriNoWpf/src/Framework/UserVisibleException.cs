@@ -10,10 +10,6 @@ namespace LorriNo.Wpf.Framework
     /// </summary>
     public class UserVisibleException : Exception
     {
-        public UserVisibleException(string message) : base(message)
-        {
-        }
-
         /// <summary>
         /// Shows a user-visible error's message; any other error is logged and reported with a
         /// generic message.

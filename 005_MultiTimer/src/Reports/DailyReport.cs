@@ -4,7 +4,6 @@ namespace MultiTimer.Reports
 	using System.Collections.Generic;
 	using System.Xml.Serialization;
 
-
 	/// <summary>
 	/// Turns super-task groups into one DayTotal per calendar day. Normal activations are split at
 	/// midnight so each day gets only its own share of the time.

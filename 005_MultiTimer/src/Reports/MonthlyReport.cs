@@ -4,7 +4,6 @@ namespace MultiTimer.Reports
 	using System.Collections.Generic;
 	using System.Xml.Serialization;
 
-
 	/// <summary>
 	/// Groups the daily totals into calendar months, keeping each month's daily totals per super
 	/// task.

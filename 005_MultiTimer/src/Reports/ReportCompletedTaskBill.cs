@@ -3,8 +3,6 @@ namespace MultiTimer.Reports
 	using System.Collections.Generic;
 	using System.Xml.Serialization;
 
-
-
 	public class ReportCompletedTaskBill : TasksReport, IReport
 	{
 		public override string ReportName

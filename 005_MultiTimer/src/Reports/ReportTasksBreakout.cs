@@ -1,4 +1,3 @@
-
 namespace MultiTimer.Reports {
     /// <summary>
     /// Supplies only display text; the base TasksReport gathers and computes the data.

@@ -3,7 +3,6 @@ namespace MultiTimer.Reports
 	using System;
 	using System.Collections.Generic;
 	using System.Xml.Serialization;
-	
 
 	/// <summary>
 	/// Groups the daily totals into weeks that start on FirstDayOfWeek, with one slot per weekday

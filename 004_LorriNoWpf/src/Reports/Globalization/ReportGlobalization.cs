@@ -1,16 +1,15 @@
 namespace LorriNo.Wpf.Reports.Globalization
 {
     /// <summary>
-    /// The time and formatting reports use; the current culture unless the program sets another.
+    /// The time and formatting reports use: the current culture's.
     /// </summary>
     public static class ReportGlobalization
     {
-        private static IReportGlobalizationProvider _provider = new CurrentCultureProvider();
+        private static readonly IReportGlobalizationProvider _provider = new CurrentCultureProvider();
 
         public static IReportGlobalizationProvider Provider
         {
             get { return _provider; }
-            set { _provider = value; }
         }
     }
 }

@@ -15,11 +15,41 @@ namespace LorriNo.Wpf.Reports.UI
         /// </summary>
         public static readonly Size A4 = new Size(8.27 * 96, 11.69 * 96);
 
-        public Thickness Margin { get; set; } = new Thickness(48);
-        public bool Landscape { get; set; }
-        public bool ShowPrintDialogBeforePreview { get; set; }
-        public bool UseDefaultPrinter { get; set; } = true;
-        public Size PaperSize { get; set; } = A4;
+        private Thickness _margin = new Thickness(48);
+        private bool _landscape;
+        private bool _showPrintDialogBeforePreview;
+        private bool _useDefaultPrinter = true;
+        private Size _paperSize = A4;
+
+        public Thickness Margin
+        {
+            get { return _margin; }
+            set { _margin = value; }
+        }
+
+        public bool Landscape
+        {
+            get { return _landscape; }
+            set { _landscape = value; }
+        }
+
+        public bool ShowPrintDialogBeforePreview
+        {
+            get { return _showPrintDialogBeforePreview; }
+            set { _showPrintDialogBeforePreview = value; }
+        }
+
+        public bool UseDefaultPrinter
+        {
+            get { return _useDefaultPrinter; }
+            set { _useDefaultPrinter = value; }
+        }
+
+        public Size PaperSize
+        {
+            get { return _paperSize; }
+            set { _paperSize = value; }
+        }
 
         public override string ToString()
         {
