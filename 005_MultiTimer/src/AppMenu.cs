@@ -73,7 +73,12 @@ namespace MultiTimer
                     syncItem.Icon = new Image { Width = 16, Height = 16, Source = new BitmapImage(new Uri(item.Plugin.SmallIconUri)) };
             }
             sync.Items.Add(new Separator());
-            Add(sync, "Copy yaTimer to a Portable Drive...", () => _portableFactory.Create().CopyToPortableDrive(_owner));
+            Add(sync, "Copy yaTimer to a Portable Drive...", () =>
+            {
+                string location = _portableFactory.Create().CopyToPortableDrive(_owner);
+                if (location != null)
+                    ApplicationData.PortableLocation = location;
+            });
             Add(sync, "Upgrade yaTimer on a Portable Drive...", () => _portableFactory.Create().UpgradePortableDrive(_owner, ApplicationData.PortableLocation));
             menu.Items.Add(sync);
 

@@ -331,7 +331,9 @@ string.Empty, null);
             // Both SQLite builds are copied, so the portable copy runs as either a 32-bit or a
             // 64-bit process.
             CopyHelper(location, targetPath, @"x86\System.Data.SQLite.dll");
+            CopyHelper(location, targetPath, @"x86\e_sqlite3.dll");
             CopyHelper(location, targetPath, @"x64\System.Data.SQLite.dll");
+            CopyHelper(location, targetPath, @"x64\e_sqlite3.dll");
             CopyHelper(location, targetPath, "AltaLix1.dll");
             CopyHelper(location, targetPath, "CyvaRio.dll");
             CopyHelper(location, targetPath, "SelvevexWpf.dll");
