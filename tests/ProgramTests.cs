@@ -1,5 +1,6 @@
 using System;
 using System.CodeDom.Compiler;
+using System.Diagnostics;
 using System.IO;
 using LorriNo.Core;
 using Microsoft.CSharp;
@@ -8,17 +9,24 @@ using MultiTimer.Reports;
 using MultiTimer.Validators;
 using Xunit;
 
+// One test at a time: under Mono, the scenarios' application domains, made and unloaded while
+// other tests ran, have crashed the test host.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>
     /// ApplicationData finds its files and its portable configuration beside the program's entry
-    /// assembly; the test host has none, so each scenario runs in an application domain whose
-    /// entry assembly is a small host that calls it.
+    /// assembly; the test host has none, so each scenario (a static method that isn't public)
+    /// runs in an application domain whose entry assembly is a small host that calls it. A
+    /// scenario's failure comes back as the test's failure, with its message.
     /// </summary>
     public static class EntryHost
     {
         const string Source = @"public static class Host { public static int Main(string[] args) {
-            System.Type.GetType(args[0]).GetMethod(args[1]).Invoke(null, new object[] { args[2] }); return 0; } }";
+            try { System.Type.GetType(args[0]).GetMethod(args[1], System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(null, new object[] { args[2] }); return 0; }
+            catch (System.Reflection.TargetInvocationException e) { System.AppDomain.CurrentDomain.SetData(""failure"", e.InnerException.ToString()); return 1; } } }";
 
         public static void Run(Type type, string scenario, string folder)
         {
@@ -28,7 +36,8 @@ namespace Tests
             AppDomain domain = AppDomain.CreateDomain(scenario, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
             try
             {
-                domain.ExecuteAssembly(host, new[] { type.AssemblyQualifiedName, scenario, folder });
+                if (domain.ExecuteAssembly(host, new[] { type.AssemblyQualifiedName, scenario, folder }) != 0)
+                    Assert.Fail((string)domain.GetData("failure"));
             }
             finally
             {
@@ -62,7 +71,7 @@ namespace Tests
             EntryHost.Run(typeof(ProgramTests), nameof(FreshInstall), _folder);
         }
 
-        public static void FreshInstall(string folder)
+        static void FreshInstall(string folder)
         {
             ApplicationData.ApplicationName = NewAppName();
 
@@ -80,7 +89,7 @@ namespace Tests
             EntryHost.Run(typeof(ProgramTests), nameof(RegistrySettings), _folder);
         }
 
-        public static void RegistrySettings(string folder)
+        static void RegistrySettings(string folder)
         {
             string name = NewAppName();
             ApplicationData.ApplicationName = name;
@@ -101,7 +110,7 @@ namespace Tests
             EntryHost.Run(typeof(ProgramTests), nameof(PortableSettings), _folder);
         }
 
-        public static void PortableSettings(string folder)
+        static void PortableSettings(string folder)
         {
             string name = NewAppName();
             string file = Path.Combine(folder, name + ".external");
@@ -116,6 +125,22 @@ namespace Tests
             Assert.False(ApplicationData.ActivateNewCode("ABCDE-ABCDE-ABCDE-ABCDE-ABCDE"));
             ApplicationData.ApplicationName = name;
             Assert.Equal(CloseAndMinimizeAction.Minimize, ApplicationData.CloseAction);
+        }
+
+        [Fact]
+        public void APortableCopysStarterRunsYaTimerDllAsTheEntryAssembly()
+        {
+            const string program = @"class Program { static int Main(string[] args) {
+                return System.Reflection.Assembly.GetEntryAssembly().GetName().Name == ""yaTimer"" && args[0] == ""-x"" ? 7 : 1; } }";
+            var result = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { GenerateExecutable = true, OutputAssembly = Path.Combine(_folder, "yaTimer.dll") }, program);
+            Assert.False(result.Errors.HasErrors);
+            string starter = Path.Combine(_folder, "yaTimer.exe");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "yaTimerExternalStarter.exe"), starter);
+
+            var process = Process.Start(new ProcessStartInfo("mono", "\"" + starter + "\" -x") { UseShellExecute = false });
+
+            Assert.True(process.WaitForExit(30000));
+            Assert.Equal(7, process.ExitCode);
         }
 
         [Fact]

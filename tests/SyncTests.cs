@@ -170,6 +170,9 @@ namespace Tests
 
             Assert.Throws<InvalidOperationException>(() => new SyncManager().Synchronize(local, remote, new TakeRemote()));
 
+            // A rolled-back partner has nothing left to commit.
+            remote.FailCommit = false;
+            remote.Commit();
             Assert.Empty(remote.Notes);
             Assert.Contains("disk full", local.Error);
             Assert.Contains("disk full", remote.Error);

@@ -123,7 +123,7 @@ namespace Tests
         /// Runs UpdateClient as UpdatesController does, against the update feed stand-in, with
         /// UseDebugUrls set in a portable configuration.
         /// </summary>
-        public static void UpdateFromFeed(string work)
+        static void UpdateFromFeed(string work)
         {
             File.WriteAllText(Path.Combine(work, "yaTimer.external"), "<yaTimer><UseDebugUrls>true</UseDebugUrls></yaTimer>");
             ApplicationData.ApplicationName = "yaTimer";
@@ -165,6 +165,10 @@ namespace Tests
         /// </summary>
         static T Call<T>(object client, string method)
         {
+            // The client refuses a call until the thread of the one before has ended, which it
+            // does only after that call's callback.
+            var busy = client.GetType().GetField("_busy", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => !(bool)busy.GetValue(client), TimeSpan.FromSeconds(30)));
             var done = new System.Threading.ManualResetEvent(false);
             T result = default(T);
             var info = client.GetType().GetMethod(method);
