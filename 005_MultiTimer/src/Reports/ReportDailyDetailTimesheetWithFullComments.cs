@@ -2,7 +2,6 @@ namespace MultiTimer.Reports
 {
 	using System.Xml.Serialization;
 
-
 	/// <summary>
 	/// Differs from ReportDailyDetailTimesheet only by the suffix on its name.
 	/// </summary>
