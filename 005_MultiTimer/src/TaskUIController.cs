@@ -133,9 +133,9 @@ namespace MultiTimer
         #region Keeping the lists current
 
         /// <summary>
-        /// Fills both lists from the repository, e.g. after a sync, which notifies nobody.
+        /// Fills both lists from the repository, as after a sync, which notifies nobody.
         /// </summary>
-        private void LoadTasks()
+        public void LoadTasks()
         {
             _activeTasks.Clear();
             _runningTasks.Clear();
@@ -362,11 +362,10 @@ namespace MultiTimer
         }
 
         /// <summary>
-        /// Reloads the tasks, then groups them; null ungroups and gives null.
+        /// Groups the active tasks; null ungroups and gives null.
         /// </summary>
         public IEnumerable GetGroups(TaskGroupDescription grouping)
         {
-            LoadTasks();
             _currentGrouping = grouping;
             _groups.Clear();
             if (grouping == null)

@@ -1529,6 +1529,7 @@ namespace MultiTimer
 
         internal void RefreshEverything()
         {
+            _controller.LoadTasks();
             // Rebuilding the lists resets which groups are open. The open set is saved before the
             // rebuild and restored after it.
             var openGroups = _controller.OpenGroups;
