@@ -26,7 +26,7 @@ namespace AltaLixLib
 
     void ServiceInterface_InstallUpdatesEvent(string localFile, byte[] sig, int processId, string callerLocation)
     {
-      RSACryptoServiceProvider rcsp = new RSACryptoServiceProvider();
+      using RSACryptoServiceProvider rcsp = new RSACryptoServiceProvider();
 
       using (Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("AltaLixLib.key.public"))
       {
@@ -39,9 +39,11 @@ namespace AltaLixLib
       RSAPKCS1SignatureDeformatter rsaDeFormatter = new RSAPKCS1SignatureDeformatter(rcsp);
       rsaDeFormatter.SetHashAlgorithm("sha1");
 
-      SHA1Managed sha = new SHA1Managed();
+      using SHA1Managed sha = new SHA1Managed();
 
-      if (!rsaDeFormatter.VerifySignature(sha.ComputeHash(File.ReadAllBytes(localFile)), sig))
+      // The checked bytes are the ones extracted, so the file can't be swapped in between.
+      byte[] package = File.ReadAllBytes(localFile);
+      if (!rsaDeFormatter.VerifySignature(sha.ComputeHash(package), sig))
         ThrowBadSig();
 
       string tempdir = Path.Combine(Path.GetTempPath(), "AltaLix");
@@ -51,9 +53,9 @@ namespace AltaLixLib
 
       Directory.CreateDirectory(tempdir);
       FastZip fz = new FastZip();
-      fz.ExtractZip(localFile, tempdir, null);
+      fz.ExtractZip(new MemoryStream(package), tempdir, FastZip.Overwrite.Always, null, null, null, false, true);
 
-      Process process = Process.Start(Path.Combine(tempdir, "Update.exe"));
+      using Process process = Process.Start(Path.Combine(tempdir, "Update.exe"));
       process.WaitForExit();
 
       if (process.ExitCode != 0)
