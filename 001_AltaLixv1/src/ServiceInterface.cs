@@ -32,8 +32,7 @@ namespace AltaLix.v1
         public void InstallUpdates(String localFile, byte[] sig, int processId, String callerLocation)
         {
             // With no handler registered, the request is silently dropped.
-            if (_installUpdatesEvent != null)
-                _installUpdatesEvent(localFile, sig, processId, callerLocation);
+            _installUpdatesEvent?.Invoke(localFile, sig, processId, callerLocation);
         }
     }
 }
