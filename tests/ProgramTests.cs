@@ -118,6 +118,7 @@ namespace Tests
 
             ApplicationData.ApplicationName = name;
             ApplicationData.CloseAction = CloseAndMinimizeAction.Minimize;
+            ApplicationData.LastReport = "Time & <Costs>";
 
             Assert.True(ApplicationData.IsExternal);
             Assert.Equal(folder, ApplicationData.FilesLocation);
@@ -125,6 +126,7 @@ namespace Tests
             Assert.False(ApplicationData.ActivateNewCode("ABCDE-ABCDE-ABCDE-ABCDE-ABCDE"));
             ApplicationData.ApplicationName = name;
             Assert.Equal(CloseAndMinimizeAction.Minimize, ApplicationData.CloseAction);
+            Assert.Equal("Time & <Costs>", ApplicationData.LastReport);
         }
 
         [Fact]

@@ -77,5 +77,20 @@ namespace Tests
             Assert.Equal(TimeSpan.FromMinutes(15), Rounding.Minutes(29, 2));
             Assert.Equal(TimeSpan.Zero, Rounding.Minutes(4.9, 1));
         }
+
+        class Support : MultiTimer.Reports.IReportSupport
+        {
+            public System.Xml.XmlDocument LoadXml(string name) { return null; }
+            public string GetUserName(int? userId) { return null; }
+            public MultiTimer.Reports.ReportSettings GetSettings() { return new MultiTimer.Reports.DefaultReportSettings(); }
+        }
+
+        [Fact]
+        public void ARangeFromDatesPrintsItsDatesBeforeTheNamedRangesAreListed()
+        {
+            var range = new MultiTimer.NamedTimeRange.NamedTimeRangeManager(new Support()).FromDates(new DateTime(2026, 3, 1), null);
+
+            Assert.Equal(new DateTime(2026, 3, 1) + "-", range.ToString());
+        }
     }
 }

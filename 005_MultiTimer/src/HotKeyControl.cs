@@ -42,7 +42,7 @@ namespace MultiTimer
         public static readonly DependencyProperty ModifiersProperty =
             DependencyProperty.Register("Modifiers",
             typeof(GlobalHotkeyManager.KeyModifiers), typeof(HotKeyControl),
-            new FrameworkPropertyMetadata(GlobalHotkeyManager.KeyModifiers.Ctrl,
+            new FrameworkPropertyMetadata(GlobalHotkeyManager.KeyModifiers.Control,
             FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
 
         public static readonly DependencyProperty DisplayStringProperty =

@@ -194,11 +194,22 @@ namespace MultiTimer
                 }
             }
             /// <summary>
-            /// Stays empty until AllNamedRanges is read, so StartTime, EndTime and ToString on any
-            /// range of this manager need that property to have been read first.
+            /// Stays empty until AllNamedRanges is read; read it through Algorithms.
             /// </summary>
             internal Dictionary<RangeType, TimeRangeAlgorithem> _alg =
                 new Dictionary<RangeType, TimeRangeAlgorithem>();
+
+            /// <summary>
+            /// The algorithm table, built with the ranges on first use.
+            /// </summary>
+            internal Dictionary<RangeType, TimeRangeAlgorithem> Algorithms
+            {
+                get
+                {
+                    _ = AllNamedRanges;
+                    return _alg;
+                }
+            }
 
             public NamedTimeRange FromDates(DateTime? start, DateTime? end)
             {
@@ -264,7 +275,7 @@ namespace MultiTimer
         #region ToString
         public override string ToString()
         {
-            TimeRangeAlgorithem alg = _manager._alg[_type];
+            TimeRangeAlgorithem alg = _manager.Algorithms[_type];
             if (alg.Name != null)
                 return alg.Name;
             else
@@ -314,7 +325,7 @@ namespace MultiTimer
             get
             {
                 if (_type != RangeType.Other)
-                    return _manager._alg[_type].GetStart(this);
+                    return _manager.Algorithms[_type].GetStart(this);
                 else
                     return _start;
             }
@@ -325,7 +336,7 @@ namespace MultiTimer
             get
             {
                 if (_type != RangeType.Other)
-                    return _manager._alg[_type].GetEnd(this);
+                    return _manager.Algorithms[_type].GetEnd(this);
                 else
                     return _end;
             }

@@ -30,7 +30,7 @@ namespace MultiTimer
                 if (version_attribute.Length > 0 &&
                     ((version == null && version_attribute[0].LastVersion == null) ||
                     (version_attribute[0].FirstVersion <= version &&
-                    (version_attribute[0].LastVersion == null || version_attribute[0].LastVersion.Value <= version))))
+                    (version_attribute[0].LastVersion == null || version_attribute[0].LastVersion.Value >= version))))
                 {
                     properties.Add(version_attribute[0].Position, property);
                 }

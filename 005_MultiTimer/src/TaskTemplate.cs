@@ -58,8 +58,7 @@ namespace MultiTimer
             set 
             {
                 _taskName = value;
-                // Raises "Name", not "TaskName", so bindings must use the name "Name" to refresh.
-                OnPropertyChanged("Name");
+                OnPropertyChanged("TaskName");
             }
         }
 

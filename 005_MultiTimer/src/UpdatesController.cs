@@ -114,7 +114,7 @@ namespace MultiTimer
                 if (update.Manual || needUpgrade)
                 {
                     WebPageConnector.Open(WebPageConnector.UpgradePage);
-                    _updater = null;
+                    _currentUpdate = null;
                     return;
                 }
 
@@ -130,10 +130,10 @@ namespace MultiTimer
             if (runtime == "3.0")
                 return true;
             if (runtime == "3.5")
-                return ((int)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\NET Framework Setup\NDP\v3.5", "Install", 0)) == 1;
+                return ((int)(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\NET Framework Setup\NDP\v3.5", "Install", 0) ?? 0)) == 1;
             if (runtime == "3.5SP1")
-                return ((int)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\NET Framework Setup\NDP\v3.5", "Install", 0)) == 1
-                    && !((int)Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\Microsoft\NET Framework Setup\NDP\v3.5", "SP", 0) < 1);
+                return ((int)(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\NET Framework Setup\NDP\v3.5", "Install", 0) ?? 0)) == 1
+                    && !((int)(Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\Microsoft\NET Framework Setup\NDP\v3.5", "SP", 0) ?? 0) < 1);
 
             return false;
         }
@@ -163,6 +163,7 @@ namespace MultiTimer
             else
             {
                 _mainWindow.DisplayMessage("Download Failed", null, null, true);
+                _currentUpdate = null;
             }
         }
 
@@ -179,6 +180,7 @@ namespace MultiTimer
             if (!installOk)
             {
                 _mainWindow.HideMessage();
+                _currentUpdate = null;
 
                 if (_userRequestedUpdate &&
                     _mainWindow.ShowMessageBox("Automatic Update Installation Failed,\nDo you want to visit the yaTimer web site and update manually?",
@@ -187,7 +189,6 @@ namespace MultiTimer
                                        System.Windows.MessageBoxImage.Hand) == System.Windows.MessageBoxResult.Yes)
                 {
                     WebPageConnector.Open(WebPageConnector.UpgradePage);
-                    _currentUpdate = null;
                 }
                 return;
             }

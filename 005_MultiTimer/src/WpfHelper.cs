@@ -183,7 +183,7 @@ namespace MultiTimer
             HwndSource source = (HwndSource)PresentationSource.FromVisual(win.Child);
             IntPtr hwnd = source.Handle;
 
-            Point size = source.CompositionTarget.TransformToDevice.Transform(new Point(win.Width, win.Height));
+            Point size = source.CompositionTarget.TransformToDevice.Transform(new Point(win.Child.RenderSize.Width, win.Child.RenderSize.Height));
 
             Size dpi = GetDpi(hwnd);
             IntPtr hRgn = NativeMethods.CreateRoundRectRgn(0, 0, (int)size.X + 1, (int)size.Y + 1,

@@ -460,8 +460,8 @@ namespace MultiTimer
             void NotifyLogoSizeUpdate()
             {
                 // The image is too big if it is wider than the printable width or taller than half
-                // the printable height, both compared in WPF units.
-                bool tooBig = _printableSize.Width >= 0 && _printableSize.Height >= 0 && _logoMode == 2
+                // the printable height, both compared in WPF units, once the printable size is known.
+                bool tooBig = _printableSize.Width > 0 && _printableSize.Height > 0 && _logoMode == 2
                     && (ToWpf(_logoWidth) > _printableSize.Width || ToWpf(_logoHeight) > (_printableSize.Height / 2));
                 if (_errorImageTooBig != tooBig)
                 {

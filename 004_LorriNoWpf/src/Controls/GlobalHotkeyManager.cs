@@ -23,8 +23,7 @@ namespace LorriNo.Wpf.Controls
             Alt = 1,
             Control = 2,
             Shift = 4,
-            Windows = 8,
-            Ctrl = Control
+            Windows = 8
         }
 
         private const int WM_HOTKEY = 0x0312;

@@ -30,9 +30,8 @@ namespace MultiTimer.ConfigProviders
             // name.
             navigator = navigator.SelectSingleNode("/" + _rootElementName + "/" + valueName);
             if (navigator == null) return string.Empty;
-            // Returns the inner markup, while WriteValue sets InnerText; a value with characters
-            // like "<" comes back escaped.
-            return navigator.InnerXml;
+            // Returns the text, as WriteValue sets it.
+            return navigator.Value;
         }
 
         public void WriteValue(string valueName, string value, ConfigurationLocation location, bool allowExternal)

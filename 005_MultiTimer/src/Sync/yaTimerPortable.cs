@@ -46,7 +46,7 @@ namespace MultiTimer.Sync
         {
             var localContainer = ContainerConfiguration.CreateContainer();
             var targetDb = System.IO.Path.Combine(targetPath, "yaTimer.db");
-            var repository = localContainer.GetObject<Repository>();
+            using var repository = localContainer.GetObject<Repository>();
             var info = repository.OpenSecondary(targetDb);
             if (info != null)
             {
@@ -95,7 +95,9 @@ namespace MultiTimer.Sync
                 _path = folderDialog.SelectedPath;
             }
             // Must run before the database is touched, so a portable copy that is already running
-            // is never opened twice. The lock is keyed by the drive folder.
+            // is never opened twice. The lock is keyed by the drive folder, and a stopped lock
+            // can't start again, so each session takes a new one.
+            _singleInstance = new SingleInstanceManager();
             if (!_singleInstance.Start(_path, false))
             {
                 throw new Exception("Can't synchronize with a running copy of yaTimer,\nPlease close the portable copy and try again");
@@ -114,6 +116,7 @@ namespace MultiTimer.Sync
                 {
                     repository.Dispose();
                     repository = null;
+                    _singleInstance.Stop();
                     throw;
                 }
             }
@@ -155,6 +158,7 @@ namespace MultiTimer.Sync
                 {
                     repository.Dispose();
                     repository = null;
+                    _singleInstance.Stop();
                     throw;
                 }
             }

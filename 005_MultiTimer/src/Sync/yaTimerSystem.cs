@@ -265,8 +265,8 @@ namespace MultiTimer.Sync
         }
 
         /// <summary>
-        /// Applies the user's conflict choices; passing null conflicts means any in-use item found
-        /// here would throw when added.
+        /// Applies the user's conflict choices; an item still in use here is kept rather than
+        /// deleted.
         /// </summary>
         public void ProcessConflicts(ChangeSet toUpdate, ChangeSet toAdd)
         {
@@ -274,7 +274,7 @@ namespace MultiTimer.Sync
             toUpdate.SplitToUpdateAndDelete(out toUpdate, out toDelete);
             AddItems(toAdd);
             UpdateItems(toUpdate);
-            DeleteItems(toDelete, null);
+            DeleteItems(toDelete, new ConflictSet());
         }
 
         public void PrepareForCommit(KnownUpdates remoteKnowlage)
@@ -518,10 +518,10 @@ namespace MultiTimer.Sync
                 object obj = _repository.GetBySyncId(objType, d.ItemId);
                 LoadObjectFromItem(obj, d);
                 _allUpdated.Add(obj);
-                _responsibleDataObject.Add(obj, (DataObject)d.Data);
+                // A later batch of the same sync may update the item again; the last data wins.
+                _responsibleDataObject[obj] = (DataObject)d.Data;
                 _repository.Save(obj);
-                // Adding the same sync id twice in one sync throws here.
-                _syncIdToLocalKey.Add(d.ItemId, obj);
+                _syncIdToLocalKey[d.ItemId] = obj;
             }
         }
 
@@ -546,7 +546,10 @@ namespace MultiTimer.Sync
                     if (inUse != null)
                         availableToDelete.Add(new KeyValuePair<ChangeSetItem, ISupportIsInUse>(d, inUse));
                     else
+                    {
+                        _allDeleted.Add(obj);
                         _repository.Delete(obj);
+                    }
                 }
                 else
                 {

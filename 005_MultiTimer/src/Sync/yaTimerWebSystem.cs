@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using System.Windows;
@@ -29,13 +31,13 @@ namespace MultiTimer.Sync
             var sw = new Stopwatch();
             sw.Start();
 
-            var bf = new BinaryFormatter();
+            var bf = new BinaryFormatter { Binder = new ReplyBinder() };
             var ms = new MemoryStream();
 
             bf.Serialize(ms, request);
             var myConnectionToServer =
                 (HttpWebRequest)
-                WebRequest.Create(ApplicationData.UseDebugUrls ? "http://localhost:56566/API/yaTimerInterface.aspx" : "http://api.timercentral.example/API/yaTimerInterface.aspx");
+                WebRequest.Create(ApplicationData.UseDebugUrls ? "http://localhost:56566/API/yaTimerInterface.aspx" : "https://api.timercentral.example/API/yaTimerInterface.aspx");
             myConnectionToServer.Timeout = 1200000;
             myConnectionToServer.Method = "POST";
             myConnectionToServer.ContentLength = ms.Length;
@@ -45,8 +47,8 @@ namespace MultiTimer.Sync
             stOut.Write(ms.GetBuffer(), 0, (int) ms.Length);
             stOut.Close();
 
-            var response = (HttpWebResponse) myConnectionToServer.GetResponse();
-            var receiveStream = response.GetResponseStream();
+            using var response = (HttpWebResponse) myConnectionToServer.GetResponse();
+            using var receiveStream = response.GetResponseStream();
             var reply = bf.Deserialize(receiveStream);
 
             receiveStream.Close();
@@ -63,6 +65,31 @@ namespace MultiTimer.Sync
             sw.Stop();
 
             return (TReply) reply;
+        }
+
+        /// <summary>
+        /// Lets a reply build only the sync messages and the plain values they carry, so a
+        /// tampered response can't make any other object.
+        /// </summary>
+        private class ReplyBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType(typeName + ", " + assemblyName, true);
+                if (!IsAllowed(type))
+                    throw new SerializationException("Unexpected type in the reply: " + typeName);
+                return type;
+            }
+
+            private static bool IsAllowed(Type type)
+            {
+                if (type.IsArray)
+                    return IsAllowed(type.GetElementType());
+                if (type.IsGenericType)
+                    return type.Assembly == typeof(object).Assembly && type.Namespace == "System.Collections.Generic" && type.GetGenericArguments().All(IsAllowed);
+                return type.IsPrimitive || type.IsEnum || type == typeof(object) || type == typeof(string) || type == typeof(decimal)
+                    || type == typeof(DateTime) || type == typeof(TimeSpan) || type.Namespace == typeof(ErrorReply).Namespace || type.Assembly == typeof(ChangeSet).Assembly;
+            }
         }
 
         public bool IsReadOnly
