@@ -37,6 +37,14 @@ namespace Tests
         [SavedReference("ClientId")] public virtual Client Client { get; set; }
     }
 
+    [SavedClass("Setting")]
+    public class Setting : IHasOriginalValues
+    {
+        [SavedProperty("SettingId", PrimaryKey = true)] public virtual int Id { get; set; }
+        [SavedProperty("Value")] public virtual string Value { get; set; }
+        public Dictionary<string, object> OriginalValues { get; set; }
+    }
+
     [SavedClass("DeleteMarkers", AutomaticPrimaryKey = false)]
     public class Marker : IDeleteMarker
     {
@@ -90,6 +98,7 @@ namespace Tests
             var found = reader.CreateSelectQuery(typeof(Work)).Where("Started < :end").Parameters(":end", start.AddDays(1)).Execute<Work>();
             var work = Assert.Single(found);
             Assert.Equal("design", work.Title);
+            Assert.Equal("later", Assert.Single(reader.CreateSelectQuery(typeof(Work)).OrderBy("Started").Skip(1).Execute<Work>()).Title);
             var proxy = Assert.IsAssignableFrom<IDbProxy>(work.Client);
             Assert.False(proxy.IsLoaded);
             Assert.Equal("Acme", work.Client.Name);
@@ -152,6 +161,22 @@ namespace Tests
                 tx.Commit();
             }
             Assert.Single(Open().Select(typeof(Client), "Name = 'Busy'"));
+
+            using (db.BeginTransaction(false))
+            {
+                var temporary = new Client { Name = "Temporary" };
+                db.Save(temporary);
+                db.Delete(temporary);
+            }
+            var setting = new Setting { Value = "same" };
+            using (var tx = db.BeginTransaction(false))
+            {
+                db.Save(setting);
+                setting.OriginalValues = new Dictionary<string, object> { { "Value", "same" } };
+                db.Save(setting);
+                tx.Commit();
+            }
+            Assert.Empty(Open().Select(typeof(Client), "Name = 'Temporary'"));
         }
     }
 }

@@ -842,6 +842,8 @@ namespace LorriNo.Core.DataAccess
                 UpdateSyncDataInObject(classData, dataObject);
                 UpdateSyncDataInFields(classData, fields);
             }
+            // An object whose fields all match their original values has nothing to write.
+            if (fields.Count > 0)
             using (SQLiteCommand cmd = _connection.CreateCommand())
             {
                 StringBuilder query = new StringBuilder();
@@ -1074,6 +1076,11 @@ namespace LorriNo.Core.DataAccess
             }
             foreach (object deletedObj in _currentTransactionDelete)
             {
+                // An object added in this transaction had no row before it: nothing to restore.
+                if (_currentTransactionAdd.Contains(deletedObj))
+                {
+                    continue;
+                }
                 Type type = DataAccessHelper.GetDataObjectType(deletedObj);
                 ClassData classData = GetClassData(type);
                 object objectId = classData.PrimaryKey.Info.GetValue(deletedObj, null);
@@ -1743,7 +1750,8 @@ namespace LorriNo.Core.DataAccess
 
             /// <summary>
             /// Appended after Order By, because SQLite expects Limit and then Offset at the end of
-            /// the statement. A limit or skip of zero or less adds nothing.
+            /// the statement. A limit or skip of zero or less adds nothing, and a skip alone takes
+            /// Limit -1, no limit, since SQLite allows Offset only after a Limit.
             /// </summary>
             private void BuildSelectPreFieldsClause(StringBuilder sql, ClassData classData, List<KeyValuePair<ListData, ClassData>> fetchLists, List<KeyValuePair< ReferenceData,ClassData>> fetchRefs)
             {
@@ -1753,6 +1761,10 @@ namespace LorriNo.Core.DataAccess
                 }
                 if (_skip > 0)
                 {
+                    if (_limit <= 0)
+                    {
+                        sql.Append("Limit -1 ");
+                    }
                     sql.Append(string.Format("Offset {0} ", _skip.ToString(CultureInfo.InvariantCulture)));
                 }
                

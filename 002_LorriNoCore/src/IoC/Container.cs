@@ -436,6 +436,8 @@ namespace LorriNo.Core.IoC
                 }
                 catch (Exception ex)
                 {
+                    // A half-built shared instance is not kept, so a later request tries again.
+                    _exisitingProviders.Remove(provider.ProviderType);
                     throw new Exception("Error while setting member " + info.Name + " of type " + provider.ProviderType.FullName + " (service " + (service != null ? service.FullName : null) + "), check InnerException for details", ex);
                 }
             }

@@ -62,8 +62,10 @@ namespace LorriNo.Core.Utils
 
                         OnActivate();
                         // Manual-reset event, so it must be reset after handling or the loop would
-                        // spin.
-                        _activateEvent.Reset();
+                        // spin; not once Stop has signalled, or its signal would be lost.
+                        lock (_lock)
+                            if (!_closing)
+                                _activateEvent.Reset();
                     }
                 });
 
