@@ -42,6 +42,14 @@ namespace Tests
         }
 
         [Fact]
+        public void ABindingShowsADuration()
+        {
+            var text = new LorriNo.Wpf.Reports.DataAccess.ExpandBindingData(null).ExpandBindingString(new { Time = TimeSpan.FromMinutes(90) }, "Took $Time;", false);
+
+            Assert.Equal("Took " + TimeSpan.FromMinutes(90), text);
+        }
+
+        [Fact]
         public void TheTrendLineIsTheLeastSquaresQuadraticOfTheFirstNPoints()
         {
             double[] x = { 0, 1, 2, 3, 4, 100 };

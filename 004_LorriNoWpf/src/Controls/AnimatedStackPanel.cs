@@ -33,6 +33,20 @@ namespace LorriNo.Wpf.Controls
         /// </summary>
         bool _inAnimation;
 
+        public AnimatedStackPanel()
+        {
+            // Measure no longer runs once the panel leaves the tree, so the frame handler is
+            // detached here; the next measure attaches it again if something still animates.
+            Unloaded += delegate
+            {
+                if (_inAnimation)
+                {
+                    CompositionTarget.Rendering -= CompositionTarget_Rendering;
+                    _inAnimation = false;
+                }
+            };
+        }
+
         public TimeSpan AnimationLength
         {
             get { return _animationLength; }
@@ -133,6 +147,9 @@ namespace LorriNo.Wpf.Controls
                             }
                             break;
                         case ItemPosition.Appering:
+                            // A fading-in child keeps to its slot while siblings above it move.
+                            value.OldPosition = value.CurrentPosition = value.NewPosition;
+                            value.OldHeight = value.CurrentHeight = value.NewHeight;
                             // Opacity rises linearly over AnimationLength. For example, 0.25 s
                             // into a 0.5 s animation gives 0.5.
                             if(now > value.AnimationStart + _animationLength)
@@ -228,6 +245,9 @@ namespace LorriNo.Wpf.Controls
             foreach (ItemPosition pos in killList)
             {
                 _removeAnimation.Remove(pos);
+                // The snapshot is done, so the visual sizes to its content again if added back.
+                pos.Visual.ClearValue(HeightProperty);
+                pos.Visual.ClearValue(WidthProperty);
             }
             // Per-frame callbacks run only while something animates. Once everything settles the
             // handler is detached, so an idle panel does no per-frame work.
@@ -295,7 +315,7 @@ namespace LorriNo.Wpf.Controls
         {
             FrameworkElement removedUI = visualRemoved as FrameworkElement;
             ItemPosition value;
-            if (removedUI != null)
+            if (removedUI != null && _positions != null)
             {
                 if (_positions.TryGetValue(removedUI, out value))
                 {

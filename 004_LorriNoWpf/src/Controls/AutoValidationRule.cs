@@ -86,7 +86,7 @@ namespace LorriNo.Wpf.Controls
                             _targetProperty.DeclaringType.Name, _targetProperty.Name, _targetProperty.PropertyType.FullName));
                 try
                 {
-                    newValue = convertor.ConvertFrom(newValue);
+                    newValue = convertor.ConvertFrom(null, cultureInfo, newValue);
                 }
                 catch(Exception ex)
                 {

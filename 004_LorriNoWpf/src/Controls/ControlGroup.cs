@@ -40,10 +40,12 @@ namespace LorriNo.Wpf.Controls
         void ItemContainerGenerator_ItemsChanged(object sender, ItemsChangedEventArgs e)
         {
             // Every item is recomputed on each change. For example, 3 items become Start, Middle,
-            // End. The generated container is used if there is one, otherwise the item itself.
+            // End. The generated container is used if there is one, otherwise the item itself; a
+            // plain data item without a container yet is skipped.
             for (int i = 0; i < this.Items.Count; i++)
             {
                 DependencyObject d = this.ItemContainerGenerator.ContainerFromIndex(i) ?? this.Items[i] as DependencyObject;
+                if (d != null)
                 ControlGroup.SetPosition(d, this.Items.Count == 1 ? Position.Standalone :
                     i == 0 ? Position.Start : i == this.Items.Count - 1 ? Position.End : Position.Middle);
             }

@@ -138,10 +138,14 @@ namespace LorriNo.Wpf.Controls
 			if (_result.Click != null)
 			{
 				// The dialog closes only when the item's check returns true; on false it stays
-				// open, though _result keeps the clicked item.
+				// open and the choice is cleared.
 				if (_result.Click(this, _result))
 				{
 					this.DialogResult = true;
+				}
+				else
+				{
+					_result = null;
 				}
 			}
 			else

@@ -52,15 +52,16 @@ namespace LorriNo.Wpf.Converters
                     {
                         res = System.Convert.ChangeType(value, type, culture);
                     }
-                    catch
+                    catch (Exception ex)
                     {
-                        // Unparseable text yields the type's default instance, for example 0 for
-                        // int.
-                        res = Activator.CreateInstance(type);
+                        // Unparseable text is an error, so the binding's validation reports it.
+                        throw new FormatException("\"" + value + "\" is not a valid " + type.Name, ex);
                     }
 
                     return res;
                 }
+                else if (String.IsNullOrEmpty(value))
+                    return null;
                 else
                     return Activator.CreateInstance(type, ParseAnything(utype, value, culture));
             }

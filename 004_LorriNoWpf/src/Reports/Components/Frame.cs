@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Media;
 using LorriNo.Wpf.Reports.AbstractGraphics;
@@ -106,7 +107,7 @@ namespace LorriNo.Wpf.Reports.Components
 
 			// A matching top and bottom radius draws one rounded rectangle; differing radii draw
 			// it twice, clipped so the upper part uses the top radius and the lower part the
-			// bottom one.
+			// bottom one, and each clip stops short of the other part's corner arcs.
 			if (_bottomRadius != 0 && _topRadius == _bottomRadius)
 			{
 				dc.DrawRoundedRectangle(Background, new Pen(Color, Thickness), drawingArea, _topRadius, _topRadius);
@@ -117,10 +118,10 @@ namespace LorriNo.Wpf.Reports.Components
 			}
 			else
 			{
-				dc.PushClip(new RectangleGeometry(new Rect(drawingArea.Left-5, drawingArea.Top-5, drawingArea.Width + 10 , drawingArea.Height - _bottomRadius)));
+				dc.PushClip(new RectangleGeometry(new Rect(drawingArea.Left-5, drawingArea.Top-5, drawingArea.Width + 10 , drawingArea.Height - Math.Max(_topRadius, _bottomRadius))));
 				dc.DrawRoundedRectangle(Background, new Pen(Color, Thickness), drawingArea, _topRadius, _topRadius);
 				dc.Pop();
-				dc.PushClip(new RectangleGeometry(new Rect(drawingArea.Left-5, drawingArea.Top + _topRadius + 5,
+				dc.PushClip(new RectangleGeometry(new Rect(drawingArea.Left-5, drawingArea.Top + Math.Max(_topRadius, _bottomRadius) + 5,
 					drawingArea.Width + 10, drawingArea.Height +5)));
 				dc.DrawRoundedRectangle(Background, new Pen(Color, Thickness), drawingArea, _bottomRadius, _bottomRadius);
 				dc.Pop();

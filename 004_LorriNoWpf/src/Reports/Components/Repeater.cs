@@ -226,6 +226,8 @@ namespace LorriNo.Wpf.Reports.Components
         {
             if (_header != null)
                 _header.DataBind();
+            if (_footer != null)
+                _footer.DataBind();
 
             // Automatic child binding is turned off because the virtual list binds each item as it
             // is fetched; iterating it here would bind every item needlessly.

@@ -99,7 +99,8 @@ namespace LorriNo.Wpf.Reports.Components
         /// </summary>
         public void Reset()
         {
-            _content.Reset();
+            if (_content != null)
+                _content.Reset();
             _currentPageNumber = 0;
             _hasMoreData = true;
         }

@@ -66,7 +66,7 @@ namespace LorriNo.Wpf.Reports.Components
         public override Size MeasureCore(double maxWidth)
         {
             if (_content == null)
-                return Size.Empty;
+                return new Size(0, 0);
 
             return _content.Measure(maxWidth);
         }

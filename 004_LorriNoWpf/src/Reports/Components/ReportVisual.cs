@@ -410,12 +410,13 @@ namespace LorriNo.Wpf.Reports.Components
 		#region ICloneable Members
 
 		/// <summary>
-		/// Creates a new instance with the parameterless constructor, then copies every field
-		/// declared on the runtime type, cloning ICloneable values and sharing all others.
+		/// Starts from a shallow copy, so the base class's fields come along, then copies every
+		/// field declared on the runtime type again, cloning ICloneable values and sharing all
+		/// others.
 		/// </summary>
 		public ReportVisual Clone()
 		{
-			ReportVisual newInstance = (ReportVisual)Activator.CreateInstance(GetType());
+			ReportVisual newInstance = (ReportVisual)MemberwiseClone();
 
 			foreach (FieldInfo f in GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic |
 				BindingFlags.Public))

@@ -18,7 +18,7 @@ namespace LorriNo.Wpf.Reports.Components
         private HorizontalAlignment _align;
         private VerticalAlignment _vAlign;
         private bool _multiline;
-        private string[] _lines = null;
+        private string[] _lines = { string.Empty };
 
         public string Text 
         {
@@ -124,7 +124,7 @@ namespace LorriNo.Wpf.Reports.Components
 
                     maxWidth = Math.Max(maxWidth, formattedText.Width);
                     RenderLine(_lines[pos], dc, new Rect(drawingArea.X, drawingArea.Y + height,
-                        formattedText.Width, drawingArea.Height - height));
+                        drawingArea.Width, drawingArea.Height - height));
                     height += formattedText.Height;
                 }
 

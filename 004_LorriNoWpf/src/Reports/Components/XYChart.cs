@@ -184,11 +184,11 @@ namespace LorriNo.Wpf.Reports.Components
 
                                         Point lastPoint = new Point();
                                         bool first = true;
-                                        // Samples the curve from minX in steps of maxX/500. A
+                                        // Samples the curve from minX in 500 steps to maxX. A
                                         // segment is drawn only when both ends lie inside the axis
                                         // area, so the curve stops short at the frame rather than
                                         // being clipped.
-                                        for (var x = minX; x < maxX; x += maxX / 500)
+                                        for (var x = minX; x < maxX; x += (maxX - minX) / 500)
                                         {
                                             var newPoint = new Point(axisArea.Left + x / maxX * axisArea.Width, axisArea.Bottom - SolvePoly(fitCoefs, x) / maxY * axisArea.Height);
                                             if (!first && axisArea.Contains(lastPoint) && axisArea.Contains(newPoint))

@@ -216,7 +216,7 @@ namespace LorriNo.Wpf.Reports.DataAccess
         {
             object data = GetDataItem(dataContext, dataName);
             if (data is TimeSpan || data is TimeSpan?)
-                throw new Exception();
+                return ToDisplayString(data);
             // Parsing mode uses invariant culture, so numbers read back the same, for example as
             // list indexes.
             if (!forParsing)

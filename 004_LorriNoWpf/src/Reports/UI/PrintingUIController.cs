@@ -466,11 +466,17 @@ namespace LorriNo.Wpf.Reports.UI
         private void WriteDocumentToXps(Window uiOwner, string filename, FixedDocument doc)
         {
             XpsDocument dc = new XpsDocument(filename, FileAccess.Write);
-            XpsDocumentWriter xw = XpsDocument.CreateXpsDocumentWriter(dc);
-            xw.Write(doc);
-
-            // The package must be closed before the file is opened in a viewer.
-            dc.Close();
+            try
+            {
+                XpsDocumentWriter xw = XpsDocument.CreateXpsDocumentWriter(dc);
+                xw.Write(doc);
+            }
+            finally
+            {
+                // The package must be closed before the file is opened in a viewer, and also
+                // when writing fails, so the file isn't left locked.
+                dc.Close();
+            }
             ShowXps(uiOwner, filename);
         }
 

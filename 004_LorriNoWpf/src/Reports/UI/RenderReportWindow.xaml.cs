@@ -76,7 +76,7 @@ namespace LorriNo.Wpf.Reports.UI
         private void CancelClick(object sender, RoutedEventArgs e)
         {
             CancelFlag = true;
-            // Setting DialogResult on a modal window closes it.
+            // The renderer sees the flag and closes the window through Finished.
             DialogResult = null;
         }
     }
