@@ -191,6 +191,22 @@ namespace Tests
             Assert.Equal("c,1", Assert.Single(toAdd).ToString());
         }
 
+        public class Entry : SynchronizableObjectBase
+        {
+            [SyncName("LocalId", Role = SyncRole.Id)] public int Id { get; set; }
+        }
+
+        [Fact]
+        public void ALinkToAnUnknownSyncIdNamesIt()
+        {
+            var defs = new DataObjectDefs();
+            defs.RegisterDecoratedType(typeof(Entry), "Entry");
+
+            var ex = Assert.ThrowsAny<Exception>(() => defs.LookupLocalKey((type, syncId) => null, typeof(Entry), "gone"));
+
+            Assert.Contains("gone", ex.Message);
+        }
+
         static KnownUpdates Knowledge(params (string id, long version)[] entries)
         {
             var known = new KnownUpdates();

@@ -136,9 +136,11 @@ namespace yaTimerSyncLib
                 throw new Exception("Unregisterd type " + objectType.FullName);
             }
 
-            // The lookup result is not checked for null, so an unknown sync id fails while reading
-            // the key.
             object obj = lookup(objectType, syncId);
+            if (obj == null)
+            {
+                throw new Exception(String.Format("No {0} with sync id {1}", objectType.FullName, syncId));
+            }
             foreach (DataObject.PropertyData prop in typeData.Properties)
             {
                 if (prop.Role == SyncRole.PrimaryKey)
