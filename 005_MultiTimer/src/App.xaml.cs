@@ -303,6 +303,10 @@ namespace MultiTimer
 			}
 			catch
 			{
+				// A report that fails still ends the program the same way; ReportError has logged
+				// the error first.
+				e.Handled = true;
+				Shutdown(1);
 			}
 		}
 
@@ -314,13 +318,13 @@ namespace MultiTimer
 			// Parameters are ASCII-encoded, so they must already be URL-escaped.
 			byte[] bytes = System.Text.Encoding.ASCII.GetBytes(Parameters);
 			req.ContentLength = bytes.Length;
-			Stream os = req.GetRequestStream();
+			using Stream os = req.GetRequestStream();
 			os.Write(bytes, 0, bytes.Length);
 			os.Close();
 
-			WebResponse resp = req.GetResponse();
+			using WebResponse resp = req.GetResponse();
 			if (resp== null) return null;
-			StreamReader sr = new StreamReader(resp.GetResponseStream());
+			using StreamReader sr = new StreamReader(resp.GetResponseStream());
 			return sr.ReadToEnd().Trim();
 		}
 

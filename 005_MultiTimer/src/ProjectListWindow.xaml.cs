@@ -130,6 +130,9 @@ namespace MultiTimer {
 
             foreach (ProjectWrapper pw in _allProjectsList) {
                 if (!pw.IsNew) {
+                    // A duplicate counts whether or not its row has a container.
+                    if (namesCount[(pw.Name ?? "").ToLower()] > 1)
+                        bFound = true;
                     DependencyObject cp = _listView.ItemContainerGenerator.ContainerFromItem(pw);
 
                     // Rows that are scrolled out of view or filtered have no container, so they

@@ -726,8 +726,8 @@ namespace MultiTimer
         }
 
         /// <summary>
-        /// Adds inactive clients and projects after the active ones in both lists. Clicking again
-        /// appends them a second time.
+        /// Adds inactive clients and projects after the active ones in both lists. Setting the
+        /// text replaces the link, so it can be clicked only once.
         /// </summary>
         private void AddInactive_Click(object sender, RoutedEventArgs e)
         {

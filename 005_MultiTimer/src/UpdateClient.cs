@@ -213,6 +213,7 @@ namespace MultiTimer
 
         private void InstallUpdatesInternal(InstallUpdateResult callback)
         {
+            TcpChannel registered = null;
             try
             {
                 IDictionary props = new Dictionary<String, Object>();
@@ -228,6 +229,7 @@ namespace MultiTimer
                     );
 
                 ChannelServices.RegisterChannel(channel, false);
+                registered = channel;
 
                 AltaLix.v1.ServiceInterface helper = (AltaLix.v1.ServiceInterface)
                      RemotingServices.Connect(typeof(AltaLix.v1.ServiceInterface), "tcp://localhost:12431/AltaLix1");
@@ -245,6 +247,12 @@ namespace MultiTimer
             catch (Exception)
             {
                 callback(false);
+            }
+            finally
+            {
+                // Each call registers a channel of its own, so it is given back here.
+                if (registered != null)
+                    ChannelServices.UnregisterChannel(registered);
             }
         }
 

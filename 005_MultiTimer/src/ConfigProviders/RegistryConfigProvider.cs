@@ -42,13 +42,15 @@ namespace MultiTimer.ConfigProviders
 
             // Walks the path one segment at a time to open the user key writable; empty segments
             // from leading or doubled separators are skipped. userKey ends null if any segment is
-            // missing.
+            // missing. Each key opened on the way is closed once its child is open.
             RegistryKey userKey = Registry.CurrentUser;
             foreach (var part in _registryPath.Split('\\'))
             {
                 if (part.Length > 0)
                 {
+                    RegistryKey parent = userKey;
                     userKey = userKey.OpenSubKey(part, true);
+                    if (parent != Registry.CurrentUser) parent.Close();
                     if (userKey == null) break;
                 }
             }
@@ -71,6 +73,10 @@ namespace MultiTimer.ConfigProviders
                     userKey.SetValue(valueName, value);
                 else
                     Registry.SetValue("HKEY_CURRENT_USER" + _registryPath, valueName, value);
+            }
+            finally
+            {
+                if (userKey != null && userKey != Registry.CurrentUser) userKey.Close();
             }
         }
     }

@@ -144,6 +144,7 @@ namespace MultiTimer.DragDropSupport
                 if (pt.X < 0.0f || pt.X > ctrl.ActualWidth || pt.Y < 0.0f || pt.Y > ctrl.ActualHeight)
                 {
                     e.Cursor = Cursors.No;
+                    e.Handled = true;
                 }
             }
         }

@@ -19,7 +19,7 @@ namespace MultiTimer.Reports
 		/// 100.
 		/// </summary>
 		public double ColorTotalWidth { get { return Settings.HideColors ? 0 : 120; } }
-		public double ColorCircleWidth { get { return Settings.HideColors ? 0 : 20.1; } }
+		public double ColorCircleWidth { get { return Settings.HideColors ? 0 : 20; } }
 		public double ColorTextWidth { get { return Settings.HideColors ? 0 : 100; } }
 		public bool ColorsVisible { get { return !Settings.HideColors; } }
 	}

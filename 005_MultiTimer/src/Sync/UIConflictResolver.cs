@@ -144,7 +144,7 @@ namespace MultiTimer.Sync
                 {
                     Type =
                         conflict.RemoteData == null ? (conflict.LocalIsInUse ? ConflictType.InUseInLocalDeletedInRemote : ConflictType.ChangedInLocalDeletedInRemote)
-                        : conflict.LocalData == null ? (conflict.RemoteIsInUse ? ConflictType.ChangedInRemoteDeletedInLocal : ConflictType.InUseInRemoteDeletedInLocal)
+                        : conflict.LocalData == null ? (conflict.RemoteIsInUse ? ConflictType.InUseInRemoteDeletedInLocal : ConflictType.ChangedInRemoteDeletedInLocal)
                         : ConflictType.ChangedInLocalAndRemote,
 
                     Number = conflictNumber,
