@@ -161,6 +161,22 @@ namespace Tests
             Assert.Throws<FormatException>(() => CustomReportSettings.Parse("4;too|few"));
         }
 
+        [ConfigurationVersion(2, 0)]
+        class Retiring : SavedConfiguration
+        {
+            [ConfigurationProperty(0)] public string Name { get; set; }
+            [ConfigurationProperty(1, 0, 1)] public string Old { get; set; }
+            public static Retiring Parse(string str) { return Parse<Retiring>(str); }
+        }
+
+        [Fact]
+        public void ARetiredSettingIsReadOnlyFromTheVersionsThatHeldIt()
+        {
+            Assert.Equal("2;now", new Retiring { Name = "now", Old = "gone" }.ToInvariantString());
+            Assert.Equal("now", Retiring.Parse("2;now").Name);
+            Assert.Equal("then", Retiring.Parse("0;a|then").Old);
+        }
+
         class Edited
         {
             [DurationText] public string Duration { get; set; }
