@@ -9,7 +9,7 @@ namespace Tests
     public interface IClock { }
     public interface IUnregistered { }
 
-    [ServiceProvider(ReusePolicy.Singleton)]
+    [ServiceProvider(ReusePolicy.SaveAndUseExisting)]
     public class Clock : IClock { }
 
     public class Job

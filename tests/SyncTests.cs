@@ -193,7 +193,7 @@ namespace Tests
 
         public class Entry : SynchronizableObjectBase
         {
-            [SyncName("LocalId", Role = SyncRole.Id)] public int Id { get; set; }
+            [SyncName("LocalId", Role = SyncRole.LocalPrimaryKey)] public int Id { get; set; }
         }
 
         [Fact]

@@ -11,7 +11,7 @@ namespace MultiTimer
         }
 
         [SavedProperty("ClientId", PrimaryKey = true)]
-        [SyncName("LocalId", Role = SyncRole.Id)]
+        [SyncName("LocalId", Role = SyncRole.LocalPrimaryKey)]
         public override int DbId
         {
             get { return base.DbId; }

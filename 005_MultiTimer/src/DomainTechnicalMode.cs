@@ -6,7 +6,7 @@ namespace MultiTimer
     /// <summary>
     /// One instance is shared by all dependents, so every holder counts against the same mode.
     /// </summary>
-    [ServiceProvider(ReusePolicy.ForAllDependents)]
+    [ServiceProvider(ReusePolicy.SaveAndUseExisting)]
     public class DomainTechnicalMode
     {
         /// <summary>

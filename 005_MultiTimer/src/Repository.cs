@@ -10,7 +10,7 @@ using System.Globalization;
 
 namespace MultiTimer
 {
-    [ServiceProvider(ReusePolicy.ReuseForEver)]
+    [ServiceProvider(ReusePolicy.SaveAndUseExisting)]
     public class Repository:IDisposable
     {
         DataAccessManager _dataAccess;

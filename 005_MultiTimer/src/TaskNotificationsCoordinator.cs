@@ -8,7 +8,7 @@ namespace MultiTimer
     /// <summary>
     /// One shared coordinator instance, so every registered listener sees the same broadcasts.
     /// </summary>
-    [ServiceProvider(ReusePolicy.Reuse)]
+    [ServiceProvider(ReusePolicy.SaveAndUseExisting)]
     internal class TaskNotificationsCoordinator : ITaskNotificationsCoordinator
     {
         public TaskNotificationsCoordinator()

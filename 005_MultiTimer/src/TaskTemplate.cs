@@ -44,7 +44,7 @@ namespace MultiTimer
         }
 
         [SavedProperty("TimerId", PrimaryKey = true)]
-        [LorriNo.Core.Sync.SyncName("LocalId", Role = SyncRole.Id)]
+        [LorriNo.Core.Sync.SyncName("LocalId", Role = SyncRole.LocalPrimaryKey)]
         public virtual int DbId
         {
             get { return _dbId; }

@@ -9,7 +9,7 @@ namespace MultiTimer
     /// <summary>
     /// Single shared ticker that drives UpdateTime once per second for every running task.
     /// </summary>
-    [ServiceProvider(ReusePolicy.Reuse)]
+    [ServiceProvider(ReusePolicy.SaveAndUseExisting)]
     public class TaskUpdateTimer
     {
         protected TaskUpdateTimer()

@@ -444,7 +444,7 @@ namespace MultiTimer
         #region Stored and synchronized values
 
         [SavedProperty("TimerId", PrimaryKey = true)]
-        [SyncName("LocalId", Role = SyncRole.Id)]
+        [SyncName("LocalId", Role = SyncRole.LocalPrimaryKey)]
         public virtual int DbId
         {
             get { return _dbId; }

@@ -36,7 +36,7 @@ namespace MultiTimer
     /// <summary>
     /// Interaction logic for Window1.xaml
     /// </summary>
-    [ServiceProvider(ReusePolicy.Singleton)]
+    [ServiceProvider(ReusePolicy.SaveAndUseExisting)]
     public partial class Window1 : AdvancedWindow, IMainWindowFinder
     {
         #region Variables

@@ -61,8 +61,8 @@ namespace yaTimerSyncLib
 
                 switch (prop.Role)
                 {
-                    case SyncRole.Value:
-                    case SyncRole.Secret:
+                    case SyncRole.Property:
+                    case SyncRole.OutOnly:
                         // A new serializer instance is created per property and per call, so
                         // serializers must have a public parameterless constructor.
                         if (prop.Serializer != null)
@@ -79,22 +79,22 @@ namespace yaTimerSyncLib
                             throw new Exception("Missing sync data");
                         di._syncId = (string)value;
                         break;
-                    case SyncRole.UpdateInstance:
+                    case SyncRole.UpdaterInstance:
                         if (String.IsNullOrEmpty((string)value))
                             throw new Exception("Missing sync data");
                         di.UpdateInstance = (string)value;
                         break;
-                    case SyncRole.UpdateVersion:
+                    case SyncRole.UpdaterVersion:
                         // The unboxing cast requires the property to be exactly a long; an int
                         // property throws here.
                         di.UpdateVersion = (long)value;
                         break;
-                    case SyncRole.HardLink:
+                    case SyncRole.LocalForeignKey:
                         // Hard links hold a local key; it is translated to the target's sync id so
                         // the item carries no installation-specific key.
                         di.SetValue(prop.ItemProperty, defs.LookupSyncId(lookup, prop.LinkTarget, value));
                         break;
-                    case SyncRole.ForeignKey:
+                    case SyncRole.Reference:
                         // Foreign keys hold the referenced object itself, so only its sync id is
                         // stored.
                         di.SetValue(prop.ItemProperty, defs.GetObjectSyncId(value));
@@ -147,7 +147,7 @@ namespace yaTimerSyncLib
                 object value;
                 switch (prop.Role)
                 {
-                    case SyncRole.Value:
+                    case SyncRole.Property:
                         value = GetValue(prop.ItemProperty);
                         if (prop.Serializer != null)
                         {
@@ -160,16 +160,16 @@ namespace yaTimerSyncLib
                     case SyncRole.SyncId:
                         value = _syncId;
                         break;
-                    case SyncRole.UpdateInstance:
+                    case SyncRole.UpdaterInstance:
                         value = UpdateInstance;
                         break;
-                    case SyncRole.UpdateVersion:
+                    case SyncRole.UpdaterVersion:
                         value = UpdateVersion;
                         break;
-                    case SyncRole.Secret:
-                    case SyncRole.HardLink:
-                    case SyncRole.PrimaryKey:
-                    case SyncRole.ForeignKey:
+                    case SyncRole.OutOnly:
+                    case SyncRole.LocalForeignKey:
+                    case SyncRole.LocalPrimaryKey:
+                    case SyncRole.Reference:
                         value = null;
                         ignoreItem = true;
                         break;
@@ -196,7 +196,7 @@ namespace yaTimerSyncLib
 
             foreach (PropertyData prop in objectInfo.Properties)
             {
-                if (prop.Role == SyncRole.HardLink)
+                if (prop.Role == SyncRole.LocalForeignKey)
                 {
                     string syncId = (string)GetValue(prop.ItemProperty);
                     // An empty sync id means no link; the hard link gets the registered NullKey,
@@ -206,7 +206,7 @@ namespace yaTimerSyncLib
                     else
                         prop.Info.SetValue(obj, defs.LookupLocalKey(lookup, prop.LinkTarget, syncId), null);
                 }
-                else if (prop.Role == SyncRole.ForeignKey)
+                else if (prop.Role == SyncRole.Reference)
                 {
                     string syncId = (string)GetValue(prop.ItemProperty);
                     if (string.IsNullOrEmpty(syncId))

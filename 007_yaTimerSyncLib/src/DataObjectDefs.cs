@@ -53,7 +53,7 @@ namespace yaTimerSyncLib
         }
         public void RegisterProperty(object token, PropertyInfo property, string itemProperty)
         {
-            RegisterProperty(token, property, itemProperty, SyncRole.Value);
+            RegisterProperty(token, property, itemProperty, SyncRole.Property);
         }
 
         public void FinishRegisterType(object token)
@@ -143,7 +143,7 @@ namespace yaTimerSyncLib
             }
             foreach (DataObject.PropertyData prop in typeData.Properties)
             {
-                if (prop.Role == SyncRole.PrimaryKey)
+                if (prop.Role == SyncRole.LocalPrimaryKey)
                 {
                     object key = prop.Info.GetValue(obj, null);
                     return key;

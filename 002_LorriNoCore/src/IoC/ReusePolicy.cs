@@ -5,8 +5,6 @@ namespace LorriNo.Core.IoC
     /// </summary>
     public enum ReusePolicy
     {
-        SaveAndUseExisting, AlwaysCreateNew,
-        ReuseForEver = SaveAndUseExisting, Reuse = SaveAndUseExisting, Singleton = SaveAndUseExisting,
-        ForAllDependents = SaveAndUseExisting, DoNotReuse = AlwaysCreateNew
+        SaveAndUseExisting, AlwaysCreateNew
     }
 }

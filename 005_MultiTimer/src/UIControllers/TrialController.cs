@@ -5,7 +5,7 @@ using LorriNo.Wpf.Controls;
 
 namespace MultiTimer.UIControllers
 {
-    [LorriNo.Core.IoC.ServiceProvider(LorriNo.Core.IoC.ReusePolicy.DoNotReuse), LorriNo.Wpf.IoC.CommandTarget]
+    [LorriNo.Core.IoC.ServiceProvider(LorriNo.Core.IoC.ReusePolicy.AlwaysCreateNew), LorriNo.Wpf.IoC.CommandTarget]
     public class TrialController : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
