@@ -69,7 +69,7 @@ namespace LorriNo.Core.DataAccess
             // declared affinity. A null string on a non-nullable property is saved as empty.
             _basicTypes.Add(typeof(String), new BasicTypeData(String.Empty, "''", false, (reader, fullName) => reader.GetDbStringOrEmpty(fullName), (value, prop) => (value == null && prop != null && !prop.Nullable) ? String.Empty : value, (value1, value2) => (String)value1 == (String)value2));
             _basicTypes.Add(typeof(TimeSpan), new BasicTypeData(String.Empty, "'00:00:00'", false, (reader, fullName) => reader.GetDbTimeSpanOrZero(fullName), (value, prop) => value.ToString(), (value1, value2) => (TimeSpan)value1 == (TimeSpan)value2));
-            _basicTypes.Add(typeof(TimeSpan?), new BasicTypeData(String.Empty, "'00:00:00'", true, (reader, fullName) => reader.GetDbTimeSpan(fullName), (value, prop) => value == null ? (String)null : value.ToString(), (value1, value2) => (TimeSpan?)value1 == (TimeSpan?)value2));
+            _basicTypes.Add(typeof(TimeSpan?), new BasicTypeData(String.Empty, "'00:00:00'", true, (reader, fullName) => reader.GetDbTimeSpan(fullName), (value, prop) => value == null ? null : value.ToString(), (value1, value2) => (TimeSpan?)value1 == (TimeSpan?)value2));
             // DateTime is saved as its "o" text after StripTimeZone, so stored times carry no
             // offset or fraction.
             _basicTypes.Add(typeof(DateTime), new BasicTypeData(String.Empty, "'" + DateTime.MinValue.ToString("o") + "'", false, (reader, fullName) => reader.GetDbDateTime(fullName).Value, (value, prop) => StripTimeZone((DateTime)value).ToString("o"), (value1, value2) => (DateTime)value1 == (DateTime)value2));

@@ -188,7 +188,7 @@ namespace LorriNo.Core.DataAccess
         /// </summary>
         public void Dispose()
         {
-            ((IDisposable)_reader).Dispose();
+            _reader.Dispose();
         }
 
 

@@ -10,14 +10,14 @@ namespace LorriNo.Core.IoC.Plugins
     {
         public void Initialize(Container container)
         {
-            container.RegisterAutoGenericInterface(typeof(IResolve<>), typeof(GenericFactory<>), ReusePolicy.SaveAndUseExisting);
+            container.RegisterAutoGenericInterface(typeof(IResolve<>), typeof(GenericResolver<>), ReusePolicy.SaveAndUseExisting);
         }
 
-        private class GenericFactory<T> : IResolve<T>
+        private class GenericResolver<T> : IResolve<T>
         {
             private Container _container;
 
-            public GenericFactory(Container container)
+            public GenericResolver(Container container)
             {
                 _container = container;
             }
