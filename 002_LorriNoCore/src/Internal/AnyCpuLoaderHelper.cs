@@ -85,18 +85,18 @@ namespace LorriNo.Core.Internal
 
                 NativeMethods.GetSystemInfo(out info);
 
-                string processorlessExt;
+                string architectureFolder;
 
                 switch((NativeMethods.PROCESSOR_ARCHITECTURE)info.processorArchitecture)
                 {
                     case NativeMethods.PROCESSOR_ARCHITECTURE.PROCESSOR_ARCHITECTURE_INTEL:
-                        processorlessExt = "x86";
+                        architectureFolder = "x86";
                         break;
                     case NativeMethods.PROCESSOR_ARCHITECTURE.PROCESSOR_ARCHITECTURE_AMD64:
-                        processorlessExt = "x64";
+                        architectureFolder = "x64";
                         break;
                     case NativeMethods.PROCESSOR_ARCHITECTURE.PROCESSOR_ARCHITECTURE_IA64:
-                        processorlessExt = "ia64";
+                        architectureFolder = "ia64";
                         break;
                     default:
 					return null;
@@ -107,7 +107,7 @@ namespace LorriNo.Core.Internal
                 string assemblyLocation = System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
 
 				// For example "foo" on an AMD64 machine loads "<app dir>\x64\foo.dll".
-				string absoluteDllName = System.IO.Path.Combine(assemblyLocation, processorlessExt + "\\" + lowerName + ".dll");
+				string absoluteDllName = System.IO.Path.Combine(assemblyLocation, architectureFolder + "\\" + lowerName + ".dll");
 
                 return Assembly.LoadFile(absoluteDllName);
             }

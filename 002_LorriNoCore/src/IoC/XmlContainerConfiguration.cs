@@ -21,7 +21,7 @@ namespace LorriNo.Core.IoC
         {
             // Only the presence of the "auto" attribute counts; any value, even "false", turns
             // auto-registration on.
-            _autoRegisterAssemblies = xml.SelectSingleNode(("Config/Assemblies/@auto")) != null;
+            _autoRegisterAssemblies = xml.SelectSingleNode("Config/Assemblies/@auto") != null;
             _assembliesToRegister = LoadAsseblies(xml, "Config/Assemblies/Assembly/@name");
             _preRegisterPluginTypes = LoadTypes(xml, "Config/PreRegisterPlugins/Plugin/@type");
             _postRegisterPluginTypes = LoadTypes(xml, "Config/PluginsViaGetObject/Plugin/@type");
