@@ -469,7 +469,7 @@ namespace MultiTimer
 
         void ExportXps_Click(object sender, RoutedEventArgs e)
         {
-            PrintOrPreview(LorriNo.Wpf.Reports.UI.PrintingUIController.RenderTarget.XPS);
+            PrintOrPreview(LorriNo.Wpf.Reports.UI.PrintingUIController.RenderTarget.Xps);
         }
 
         void ExportCsv_Click(object sender, RoutedEventArgs e)

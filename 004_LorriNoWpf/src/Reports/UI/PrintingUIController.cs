@@ -32,8 +32,7 @@ namespace LorriNo.Wpf.Reports.UI
     {
         public enum RenderTarget
         {
-            Preview, Printer, Xps, Csv, Control,
-            XPS = Xps
+            Preview, Printer, Xps, Csv, Control
         }
 
         /// <summary>
