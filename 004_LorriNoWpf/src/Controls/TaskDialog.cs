@@ -93,8 +93,7 @@ namespace LorriNo.Wpf.Controls
 
 			// Stays null when the window closes without a click, and also when every clicked
 			// item's Click handler returned false, so callers get null for cancel.
-			TaskDialogItem result = _result;
-			return result;
+			return _result;
 		}
 
 		/// <summary>

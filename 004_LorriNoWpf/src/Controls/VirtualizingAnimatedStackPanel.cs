@@ -99,7 +99,7 @@ namespace LorriNo.Wpf.Controls
         /// </summary>
         protected override Size ArrangeOverride(Size finalSize)
         {
-            ItemContainerGenerator generator = (ItemContainerGenerator)ItemContainerGenerator.GetItemContainerGeneratorForPanel(this);
+            ItemContainerGenerator generator = ItemContainerGenerator.GetItemContainerGeneratorForPanel(this);
             Dictionary<object, double> seen = new Dictionary<object, double>();
             foreach (UIElement child in InternalChildren)
             {
@@ -194,7 +194,7 @@ namespace LorriNo.Wpf.Controls
 
         public Rect MakeVisible(Visual visual, Rect rectangle)
         {
-            int index = ((ItemContainerGenerator)ItemContainerGenerator.GetItemContainerGeneratorForPanel(this)).IndexFromContainer((DependencyObject)visual);
+            int index = ItemContainerGenerator.GetItemContainerGeneratorForPanel(this).IndexFromContainer(visual);
             if (index < 0)
                 return Rect.Empty;
             double top = index * _childSize;
