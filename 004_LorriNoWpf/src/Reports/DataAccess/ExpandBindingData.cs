@@ -166,10 +166,10 @@ namespace LorriNo.Wpf.Reports.DataAccess
                 return prop.GetValue(data);
             }
 
-            var prop2 = GetProperty(data.GetType(), dataName);
-            if (prop2 == null)
+            var propertyInfo = GetProperty(data.GetType(), dataName);
+            if (propertyInfo == null)
                 throw new ReportMarkupException("Can't find property \"" + dataName + "\" on \"" + data.GetType() + "\"");
-            return prop2.GetValue(data, null);
+            return propertyInfo.GetValue(data, null);
             
         }
         private static PropertyInfo GetProperty(Type type, String propertyName)
