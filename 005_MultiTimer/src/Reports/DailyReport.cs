@@ -205,7 +205,7 @@ namespace MultiTimer.Reports
 		/// </summary>
 		private IList<DayTotal> CalculateDays(IList<SuperTaskReport.ReportSuperTask> AllSuperTasks, ReportParameters param)
 		{
-			Dictionary<DateTime, Dictionary<SuperTaskReport.ReportSuperTask, DailySuperTaskTotal>> m1
+			Dictionary<DateTime, Dictionary<SuperTaskReport.ReportSuperTask, DailySuperTaskTotal>> totalsByDay
 				= new Dictionary<DateTime, Dictionary<SuperTaskReport.ReportSuperTask, DailySuperTaskTotal>>();
 			
 			foreach (SuperTaskReport.ReportSuperTask s in AllSuperTasks)
@@ -257,21 +257,21 @@ namespace MultiTimer.Reports
 												EffectiveTime = effective,
 												Comment = a.Comment
 											};
-											Dictionary<SuperTaskReport.ReportSuperTask, DailySuperTaskTotal> m2;
-											if (!m1.TryGetValue(day, out m2))
+											Dictionary<SuperTaskReport.ReportSuperTask, DailySuperTaskTotal> dayTotals;
+											if (!totalsByDay.TryGetValue(day, out dayTotals))
 											{
-												m2 = new Dictionary<SuperTaskReport.ReportSuperTask, DailySuperTaskTotal>();
-												m1.Add(day, m2);
+												dayTotals = new Dictionary<SuperTaskReport.ReportSuperTask, DailySuperTaskTotal>();
+												totalsByDay.Add(day, dayTotals);
 											}
-											DailySuperTaskTotal temp;
-											if (!m2.TryGetValue(s, out temp))
+											DailySuperTaskTotal superTaskTotal;
+											if (!dayTotals.TryGetValue(s, out superTaskTotal))
 											{
-												temp = new DailySuperTaskTotal();
-												temp.SuperTask = s;
-												m2.Add(s, temp);
+												superTaskTotal = new DailySuperTaskTotal();
+												superTaskTotal.SuperTask = s;
+												dayTotals.Add(s, superTaskTotal);
 											}
-											temp.TotalTime += effective;
-											temp.Activations.Add(rca);
+											superTaskTotal.TotalTime += effective;
+											superTaskTotal.Activations.Add(rca);
 										}
 									}
 									// This step runs even for days outside the filter, so the loop
@@ -287,45 +287,45 @@ namespace MultiTimer.Reports
 								// They are not split, not rounded, not date-filtered here, and the
 								// original activation is reused.
 								DateTime day = a.StartTime.Date;
-								Dictionary<SuperTaskReport.ReportSuperTask, DailySuperTaskTotal> m2;
-								if (!m1.TryGetValue(day, out m2))
+								Dictionary<SuperTaskReport.ReportSuperTask, DailySuperTaskTotal> dayTotals;
+								if (!totalsByDay.TryGetValue(day, out dayTotals))
 								{
-									m2 = new Dictionary<SuperTaskReport.ReportSuperTask, DailySuperTaskTotal>();
-									m1.Add(day, m2);
+									dayTotals = new Dictionary<SuperTaskReport.ReportSuperTask, DailySuperTaskTotal>();
+									totalsByDay.Add(day, dayTotals);
 								}
-								DailySuperTaskTotal temp;
-								if (!m2.TryGetValue(s, out temp))
+								DailySuperTaskTotal superTaskTotal;
+								if (!dayTotals.TryGetValue(s, out superTaskTotal))
 								{
-									temp = new DailySuperTaskTotal();
-									temp.SuperTask = s;
-									m2.Add(s, temp);
+									superTaskTotal = new DailySuperTaskTotal();
+									superTaskTotal.SuperTask = s;
+									dayTotals.Add(s, superTaskTotal);
 								}
-								temp.TotalTime += a.EffectiveTime;
-								temp.Activations.Add(a);
+								superTaskTotal.TotalTime += a.EffectiveTime;
+								superTaskTotal.Activations.Add(a);
 							}
 						}
 					}
 				}
 			}
 
-			// m1 has no order, so the SortedList puts days in ascending date order.
-			SortedList<DateTime, DayTotal> m3 = new SortedList<DateTime, DayTotal>();
-			foreach (KeyValuePair<DateTime, Dictionary<SuperTaskReport.ReportSuperTask, DailySuperTaskTotal>> kv1 in m1)
+			// totalsByDay has no order, so the SortedList puts days in ascending date order.
+			SortedList<DateTime, DayTotal> sortedDays = new SortedList<DateTime, DayTotal>();
+			foreach (KeyValuePair<DateTime, Dictionary<SuperTaskReport.ReportSuperTask, DailySuperTaskTotal>> dayEntry in totalsByDay)
 			{
-				DayTotal o = new DayTotal();
-				o.Date = kv1.Key;
-				foreach (DailySuperTaskTotal i in kv1.Value.Values)
+				DayTotal dayTotal = new DayTotal();
+				dayTotal.Date = dayEntry.Key;
+				foreach (DailySuperTaskTotal superTaskTotal in dayEntry.Value.Values)
 				{
-					o.TotalTime += i.TotalTime;
-					i.TimeText = TSToString(i.TotalTime);
-					o.TotalPrice += i.TotalPrice;
-					o.SuperTasks.Add(i);
+					dayTotal.TotalTime += superTaskTotal.TotalTime;
+					superTaskTotal.TimeText = TSToString(superTaskTotal.TotalTime);
+					dayTotal.TotalPrice += superTaskTotal.TotalPrice;
+					dayTotal.SuperTasks.Add(superTaskTotal);
 				}
-				o.SuperTasks.Sort(_superTaskNameComparison);
-				o.TimeText = TSToString(o.TotalTime);
-				m3.Add(kv1.Key, o);
+				dayTotal.SuperTasks.Sort(_superTaskNameComparison);
+				dayTotal.TimeText = TSToString(dayTotal.TotalTime);
+				sortedDays.Add(dayEntry.Key, dayTotal);
 			}
-			return new List<DayTotal>(m3.Values);
+			return new List<DayTotal>(sortedDays.Values);
 		}
 
 		public override IEnumerable<IReportGroup> PrepareData(ReportParameters param)
