@@ -416,7 +416,7 @@ namespace MultiTimer
         /// </summary>
         public static new NamedTimeRange Parse(string str)
         {
-           return  (NamedTimeRange)Parse<NamedTimeRange>(str);
+           return Parse<NamedTimeRange>(str);
         }
     }
 }

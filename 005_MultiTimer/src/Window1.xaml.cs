@@ -1380,7 +1380,7 @@ namespace MultiTimer
             _popupStatusButton.Content = buttonText ?? "";
             _popupStatusCancelEvent = clickEvent;
 
-            _popupStatus.BeginAnimation(FrameworkElement.HeightProperty, new DoubleAnimation(25, new Duration(TimeSpan.FromSeconds(0.5))));
+            _popupStatus.BeginAnimation(FrameworkElement.HeightProperty, new DoubleAnimation(PopupStatusSize, new Duration(TimeSpan.FromSeconds(0.5))));
             if (autoHide)
             {
                 _popupStatusHideTimer.Start();
@@ -1519,7 +1519,7 @@ namespace MultiTimer
                 var childElement = VisualTreeHelper.GetChild(element, i);
                 if (childElement is DependencyObject)
                 {
-                    foreach (var e in FindBindingsRecursively((DependencyObject)childElement, cache))
+                    foreach (var e in FindBindingsRecursively(childElement, cache))
                     {
                         yield return e;
                     }

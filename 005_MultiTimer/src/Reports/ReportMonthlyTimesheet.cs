@@ -30,7 +30,7 @@ namespace MultiTimer.Reports
 		{
 			// A task's Client may be null, and those tasks then share one group under the null
 			// key.
-			_getGroupObject = (task) => ((TasksReport.ReportTask)task).Client;
+			_getGroupObject = (task) => task.Client;
 			// Null clients are shown as "(none)"; anything else must be a ClientData or the cast
 			// throws.
 			_getGroupName = (client) => client == null ? "(none)" : ((ClientData)client).Name;
@@ -46,7 +46,7 @@ namespace MultiTimer.Reports
 			: base(repository, reportSupport)
 		{
 			// Tasks without a project give a null group object, so all of them land in one group.
-			_getGroupObject = (task) => ((TasksReport.ReportTask)task).Project;
+			_getGroupObject = (task) => task.Project;
 			// Null projects read "(none)"; non-null group objects must be ProjectData.
 			_getGroupName = (project) => project == null ? "(none)" : ((ProjectData)project).Name;
 		}

@@ -48,7 +48,7 @@ namespace MultiTimer.Sync
                 {
                 "TimingEvent", new TypeInfo()
                 {
-                    GetItemName = (ConflictSetItem item) => "Timing Event Starting At " + ((object)(item.LocalData ?? item.RemoteData).GetValue("StartTime")).ToString()
+                    GetItemName = (ConflictSetItem item) => "Timing Event Starting At " + (item.LocalData ?? item.RemoteData).GetValue("StartTime").ToString()
                 }
                 },
 
