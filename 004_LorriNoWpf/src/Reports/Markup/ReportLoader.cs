@@ -71,11 +71,11 @@ namespace LorriNo.Wpf.Reports.Markup
             {
                 // Without a children property, each child element names a property and its content
                 // becomes the value. An unknown name throws KeyNotFoundException.
-                foreach (var childNode in node.ChildNodes)
+                foreach (XmlNode childNode in node.ChildNodes)
                 {
-                    if (((XmlNode) childNode).NodeType == XmlNodeType.Element)
+                    if (childNode.NodeType == XmlNodeType.Element)
                     {
-                        LoadChildNodes(comp, properties[((XmlNode) childNode).Name], ((XmlNode) childNode).ChildNodes, root);
+                        LoadChildNodes(comp, properties[childNode.Name], childNode.ChildNodes, root);
                     }
                 }
             }
@@ -84,9 +84,9 @@ namespace LorriNo.Wpf.Reports.Markup
         private void LoadChildNodes(ReportVisual comp, PropertyInfo childrenProperty, XmlNodeList ChildNodes, Report root)
         {
             List<ReportVisual> childs = new List<ReportVisual>();
-            foreach (var childNode in ChildNodes)
+            foreach (XmlNode childNode in ChildNodes)
             {
-                if(((XmlNode)childNode).NodeType == XmlNodeType.Element)
+                if(childNode.NodeType == XmlNodeType.Element)
                     childs.Add(LoadNode((XmlElement)childNode, root, comp));
             }
             // With no child elements, the property is left untouched.

@@ -420,7 +420,7 @@ namespace LorriNo.Wpf.Reports.UI
             saveFileDialog.DefaultExt = "xps";
 
             // A null dialog result counts as cancel.
-            if ((saveFileDialog.ShowDialog(uiOwner) ?? false) == true)
+            if (saveFileDialog.ShowDialog(uiOwner) == true)
                 return saveFileDialog.FileName;
             else
                 return null;
@@ -449,7 +449,7 @@ namespace LorriNo.Wpf.Reports.UI
             saveFileDialog.Filter = filter.ToString();
             saveFileDialog.DefaultExt = "csv";
 
-            if ((saveFileDialog.ShowDialog(uiOwner) ?? false) == true)
+            if (saveFileDialog.ShowDialog(uiOwner) == true)
             {
                 // FilterIndex is 1-based; values below 1 fall back to the first exporter.
                 exporter = exporters[Math.Max(0, saveFileDialog.FilterIndex - 1)];
