@@ -53,7 +53,7 @@ namespace yaTimerSyncLib
             DataObject di = new DataObject();
 
             
-            TypeData objectInfo = defs._registeredTypes[LorriNo.Core.DataAccess.DataAccessHelper.GetDataObjectType(source)];
+            TypeData objectInfo = defs._registeredTypes[DataAccessHelper.GetDataObjectType(source)];
             
             foreach (PropertyData prop in objectInfo.Properties)
             {
@@ -112,9 +112,9 @@ namespace yaTimerSyncLib
         #endregion
 
         #region Set/Get by name
-        void  SetValue(string itemProperty, object value)
+        void SetValue(string itemProperty, object value)
         {
- 	        _data[itemProperty] = value;
+            _data[itemProperty] = value;
         }
         public object GetValue(string itemProperty)
         {
@@ -140,7 +140,7 @@ namespace yaTimerSyncLib
         {
             // Secret, link and primary-key roles are skipped: secrets are never written back and
             // links are restored separately by SetForeignKeys.
-            TypeData objectInfo = defs._registeredTypes[LorriNo.Core.DataAccess.DataAccessHelper.GetDataObjectType(obj)];
+            TypeData objectInfo = defs._registeredTypes[DataAccessHelper.GetDataObjectType(obj)];
             foreach (PropertyData prop in objectInfo.Properties)
             {
                 bool ignoreItem = false;
@@ -192,7 +192,7 @@ namespace yaTimerSyncLib
         {
             // Must run after the referenced objects exist locally, because each sync id is
             // resolved through the lookup callback.
-            TypeData objectInfo = defs._registeredTypes[LorriNo.Core.DataAccess.DataAccessHelper.GetDataObjectType(obj)];
+            TypeData objectInfo = defs._registeredTypes[DataAccessHelper.GetDataObjectType(obj)];
 
             foreach (PropertyData prop in objectInfo.Properties)
             {
@@ -341,7 +341,7 @@ namespace yaTimerSyncLib
             return true;
         }
 
-        #region Intrnal Fields
+        #region Internal Fields
 
         Dictionary<string, object> _data = new Dictionary<string, object>();
         Dictionary<string, object> _displayValues = new Dictionary<string, object>();

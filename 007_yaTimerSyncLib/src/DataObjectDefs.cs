@@ -99,8 +99,7 @@ namespace yaTimerSyncLib
             {
                 if (prop.Role == SyncRole.SyncId)
                 {
-                    string syncId = (string)prop.Info.GetValue(obj, null);
-                    return syncId;
+                    return (string)prop.Info.GetValue(obj, null);
                 }
             }
             throw new Exception(String.Format("Type {0} doesnt have sync-id", objectType.FullName));
@@ -111,7 +110,7 @@ namespace yaTimerSyncLib
             if (obj == null)
                 return null;
 
-            DataObject.TypeData typeData = _registeredTypes[LorriNo.Core.DataAccess.DataAccessHelper.GetDataObjectType(obj)];
+            DataObject.TypeData typeData = _registeredTypes[DataAccessHelper.GetDataObjectType(obj)];
 
             foreach (DataObject.PropertyData prop in typeData.Properties)
             {
@@ -145,8 +144,7 @@ namespace yaTimerSyncLib
             {
                 if (prop.Role == SyncRole.LocalPrimaryKey)
                 {
-                    object key = prop.Info.GetValue(obj, null);
-                    return key;
+                    return prop.Info.GetValue(obj, null);
                 }
             }
             throw new Exception(String.Format("Type {0} doesnt have a primary key", objectType.FullName));
