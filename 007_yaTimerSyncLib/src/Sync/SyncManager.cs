@@ -27,15 +27,15 @@ namespace yaTimerSyncLib.Sync
                 Log("Remote Knowlage", remoteKnownUpdates);
 
                 //get the changes
-                ChangeSet todayRemoteChanges = remote.IsReadOnly ? null : local.GetChanges(remoteSupportedTypes, remoteKnownUpdates);
+                ChangeSet changesForRemote = remote.IsReadOnly ? null : local.GetChanges(remoteSupportedTypes, remoteKnownUpdates);
                 // Remote changes are filtered by what the local side supports and already knows.
-                ChangeSet todayLocalChanges = remote.GetChanges(localSupportedTypes, localKnownUpdates);
+                ChangeSet changesForLocal = remote.GetChanges(localSupportedTypes, localKnownUpdates);
 
-                Log("Local Changes", todayRemoteChanges);
-                Log("Remote Changes", todayLocalChanges);
+                Log("Local Changes", changesForRemote);
+                Log("Remote Changes", changesForLocal);
                 //process changes and check for conflicts
-                ConflictSet remoteConflicts = remote.IsReadOnly ? null : remote.ProcessChanges(localKnownUpdates, todayRemoteChanges);
-                ConflictSet localConflicts = local.ProcessChanges(remoteKnownUpdates, todayLocalChanges);
+                ConflictSet remoteConflicts = remote.IsReadOnly ? null : remote.ProcessChanges(localKnownUpdates, changesForRemote);
+                ConflictSet localConflicts = local.ProcessChanges(remoteKnownUpdates, changesForLocal);
 
                 Log("Local Conflicts", localConflicts);
                 Log("Remote Conflicts", remoteConflicts);
