@@ -58,5 +58,5 @@ namespace MultiTimer
 		public override long Version { get { if (!_loaded) _manager.LoadProxy(this, _objectType, _objectId); return base.Version; } set { if (!_loaded) _manager.LoadProxy(this, _objectType, _objectId); base.Version = value; } }
 	}
 }
-#pragma warning disable 0108
+#pragma warning restore 0108
 #endregion

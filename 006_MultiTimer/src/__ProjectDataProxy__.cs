@@ -73,5 +73,5 @@ namespace MultiTimer
 		public override event System.ComponentModel.PropertyChangedEventHandler PropertyChanged { add { if (!_loaded) _manager.LoadProxy(this, _objectType, _objectId); base.PropertyChanged += value; } remove { if (!_loaded) _manager.LoadProxy(this, _objectType, _objectId); base.PropertyChanged -= value; } }
 	}
 }
-#pragma warning disable 0108
+#pragma warning restore 0108
 #endregion

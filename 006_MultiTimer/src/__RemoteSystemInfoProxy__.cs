@@ -61,5 +61,5 @@ namespace MultiTimer
 		public override int Flags { get { if (!_loaded) _manager.LoadProxy(this, _objectType, _objectId); return base.Flags; } set { if (!_loaded) _manager.LoadProxy(this, _objectType, _objectId); base.Flags = value; } }
 	}
 }
-#pragma warning disable 0108
+#pragma warning restore 0108
 #endregion

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Media;
-using MultiTimer;
 using LorriNo.Core.IoC;
 using LorriNo.Core.DataAccess;
 using LorriNo.Wpf.Basic;
@@ -11,9 +10,9 @@ using LorriNo.Core.ActionInterfaces;
 
 namespace MultiTimer
 {
-    [ServiceProvider(OnlySupport=new System.Type[] { typeof(LorriNo.Core.DataAccess.IDbProxy<MultiTimer.TimerData>) })]
+    [ServiceProvider(OnlySupport = new[] { typeof(IDbProxy<TimerData>) })]
     public class __TimerDataProxy__ 
-        : TimerData, LorriNo.Core.DataAccess.IDbProxy<MultiTimer.TimerData>, LorriNo.Core.DataAccess.IDbProxy
+        : TimerData, IDbProxy<TimerData>, IDbProxy
     {
         // This flag is only changed through IDbProxy.IsLoaded. Nothing in this class sets it, so
         // every guarded member keeps calling LoadProxy until that setter is used. LoadProxy is
