@@ -362,7 +362,7 @@ namespace LorriNo.Wpf.Reports.UI
         /// Orders exporters by ascending Priority, then by name ignoring case, so the save dialog
         /// filter list is stable.
         /// </summary>
-        static Comparison<IReportDataExport> dl = (o1, o2) =>
+        static Comparison<IReportDataExport> exporterOrder = (o1, o2) =>
         {
             if (o1.Priority > o2.Priority)
                 return 1;
@@ -433,7 +433,7 @@ namespace LorriNo.Wpf.Reports.UI
         private string GetCsvFilename(Window uiOwner, out IReportDataExport exporter)
         {
             List<IReportDataExport> exporters = new List<IReportDataExport>(_container.ActivateAll<IReportDataExport>());
-            exporters.Sort(dl);
+            exporters.Sort(exporterOrder);
 
 
             StringBuilder filter = new StringBuilder();
