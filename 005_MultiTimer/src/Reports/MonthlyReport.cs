@@ -109,24 +109,24 @@ namespace MultiTimer.Reports
 		private IList<MonthTotal> CalculateMonths(IList<DayTotal> Days)
 		{
 			List<MonthTotal> allMonths = new List<MonthTotal>();
-			Dictionary<DateTime, MonthTotal> m1 =
+			Dictionary<DateTime, MonthTotal> monthsByStart =
 				new Dictionary<DateTime, MonthTotal>();
 
 			foreach (DayTotal d in Days)
 			{
 				DateTime monthStart = new DateTime(d.Date.Year, d.Date.Month, 1);
-				MonthTotal temp;
-				if (!m1.TryGetValue(monthStart, out temp))
+				MonthTotal month;
+				if (!monthsByStart.TryGetValue(monthStart, out month))
 				{
-					temp = new MonthTotal();
-					m1.Add(monthStart, temp);
-					allMonths.Add(temp);
-					temp.Date = monthStart;
+					month = new MonthTotal();
+					monthsByStart.Add(monthStart, month);
+					allMonths.Add(month);
+					month.Date = monthStart;
 					// With five Ms the format gives the full month name, then the year.
-					temp.DateText = monthStart.ToString("MMMMM yyyy");
+					month.DateText = monthStart.ToString("MMMMM yyyy");
 				}
 
-				MergeDayIntoMonth(temp, d);
+				MergeDayIntoMonth(month, d);
 			}
 			CalculateTotals(allMonths);
 			return allMonths;
@@ -134,26 +134,25 @@ namespace MultiTimer.Reports
 
 		/// <summary>
 		/// Totals are summed again from the daily totals rather than read from DayTotal.TotalTime.
-		/// The parameter holds months despite its name.
 		/// </summary>
-		private void CalculateTotals(List<MonthTotal> allWeeks)
+		private void CalculateTotals(List<MonthTotal> allMonths)
 		{
-			foreach (MonthTotal w in allWeeks)
+			foreach (MonthTotal month in allMonths)
 			{
-				TimeSpan week = TimeSpan.Zero;
-				foreach (MonthlySuperTaskTotal s in w.SuperTasks)
+				TimeSpan monthTime = TimeSpan.Zero;
+				foreach (MonthlySuperTaskTotal s in month.SuperTasks)
 				{
 					TimeSpan superTask = TimeSpan.Zero;
 					foreach (DailySuperTaskTotal d in s.DailyTotals)
 					{
-						week += d.TotalTime;
+						monthTime += d.TotalTime;
 						superTask += d.TotalTime;
 					}
 					s.TotalTime = superTask;
 					s.TimeText = TSToString(superTask);
 				}
-				w.TotalTime = week;
-				w.TimeText = TSToString(week);
+				month.TotalTime = monthTime;
+				month.TimeText = TSToString(monthTime);
 			}
 		}
 
@@ -178,10 +177,10 @@ namespace MultiTimer.Reports
 				}
 				if (!mergeable)
 				{
-					MonthlySuperTaskTotal nm = new MonthlySuperTaskTotal();
-					nm.DailyTotals.Add(d);
-					nm.SuperTask = d.SuperTask;
-					month.SuperTasks.Add(nm);
+					MonthlySuperTaskTotal monthlyTotal = new MonthlySuperTaskTotal();
+					monthlyTotal.DailyTotals.Add(d);
+					monthlyTotal.SuperTask = d.SuperTask;
+					month.SuperTasks.Add(monthlyTotal);
 				}
 			}
 		}

@@ -135,7 +135,7 @@ namespace MultiTimer.Reports
 		{
 			int firstDay = (int) FirstDayOfWeek;
 			List<WeekTotal> allWeeks = new List<WeekTotal>();
-			Dictionary<DateTime, WeekTotal> m1 =
+			Dictionary<DateTime, WeekTotal> weeksByStart =
 				new Dictionary<DateTime, WeekTotal>();
 			
 			foreach (DayTotal d in Days)
@@ -144,17 +144,17 @@ namespace MultiTimer.Reports
 				// days back, and a Sunday gives (0-1+7)%7 = 6. The +7 keeps the operand of % from
 				// going negative.
 				DateTime weekStart = d.Date.AddDays(- ((int)d.Date.DayOfWeek - firstDay + 7) % 7);
-				WeekTotal temp;
-				if (!m1.TryGetValue(weekStart, out temp))
+				WeekTotal week;
+				if (!weeksByStart.TryGetValue(weekStart, out week))
 				{
-					temp = new WeekTotal();
-					m1.Add(weekStart, temp);
-					allWeeks.Add(temp);
-					temp.StartDateText = weekStart.ToShortDateString();
-					temp.EndDateText = weekStart.AddDays(6).ToShortDateString();
+					week = new WeekTotal();
+					weeksByStart.Add(weekStart, week);
+					allWeeks.Add(week);
+					week.StartDateText = weekStart.ToShortDateString();
+					week.EndDateText = weekStart.AddDays(6).ToShortDateString();
 				}
 				
-				MergeDayIntoWeek(temp, d, firstDay);
+				MergeDayIntoWeek(week, d, firstDay);
 			}
 			CalculateTotals(allWeeks);
 			return allWeeks;
