@@ -90,12 +90,12 @@ namespace yaTimerSyncLib
                         di.UpdateVersion = (long)value;
                         break;
                     case SyncRole.LocalForeignKey:
-                        // Hard links hold a local key; it is translated to the target's sync id so
-                        // the item carries no installation-specific key.
+                        // Local foreign keys hold a local key; it is translated to the target's
+                        // sync id so the item carries no installation-specific key.
                         di.SetValue(prop.ItemProperty, defs.LookupSyncId(lookup, prop.LinkTarget, value));
                         break;
                     case SyncRole.Reference:
-                        // Foreign keys hold the referenced object itself, so only its sync id is
+                        // References hold the referenced object itself, so only its sync id is
                         // stored.
                         di.SetValue(prop.ItemProperty, defs.GetObjectSyncId(value));
                         break;
@@ -138,8 +138,8 @@ namespace yaTimerSyncLib
         /// </summary>
         public void ToObject(object obj, DataObjectDefs defs)
         {
-            // Secret, link and primary-key roles are skipped: secrets are never written back and
-            // links are restored separately by SetForeignKeys.
+            // Out-only, link and primary-key roles are skipped: out-only values are never written
+            // back and links are restored separately by SetForeignKeys.
             TypeData objectInfo = defs._registeredTypes[DataAccessHelper.GetDataObjectType(obj)];
             foreach (PropertyData prop in objectInfo.Properties)
             {
@@ -174,7 +174,7 @@ namespace yaTimerSyncLib
                         ignoreItem = true;
                         break;
                     default:
-                        // PrimaryKey and unknown roles never reach FromObject's switch silently;
+                        // LocalPrimaryKey and unknown roles pass FromObject's switch silently;
                         // here an unlisted role stops the write instead of leaving the property
                         // stale.
                         throw new Exception("Unknown role");
@@ -199,8 +199,9 @@ namespace yaTimerSyncLib
                 if (prop.Role == SyncRole.LocalForeignKey)
                 {
                     string syncId = (string)GetValue(prop.ItemProperty);
-                    // An empty sync id means no link; the hard link gets the registered NullKey,
-                    // e.g. 0 or -1, rather than null, since the key type may not accept null.
+                    // An empty sync id means no link; the local foreign key gets the registered
+                    // NullKey, e.g. 0 or -1, rather than null, since the key type may not accept
+                    // null.
                     if (string.IsNullOrEmpty(syncId))
                         prop.Info.SetValue(obj, prop.NullKey, null);
                     else
