@@ -43,9 +43,9 @@ namespace MultiTimer.Reports {
         public string Grouping { get { return _grouping; } set { _grouping = value; } }
 
         /// <summary>
-        /// Hides the base Parse so that callers get a typed ReportTemplate.
+        /// Parses saved text into a typed ReportTemplate.
         /// </summary>
-        public static new ReportTemplate Parse(string str) {
+        public static ReportTemplate Parse(string str) {
             return SavedConfiguration.Parse<ReportTemplate>(str);
         }
     }
