@@ -412,9 +412,9 @@ namespace MultiTimer
         DateTime? _start,_end;
 
         /// <summary>
-        /// Hides the base Parse and returns the concrete type so callers need no cast.
+        /// Returns the concrete type so callers need no cast.
         /// </summary>
-        public static new NamedTimeRange Parse(string str)
+        public static NamedTimeRange Parse(string str)
         {
            return Parse<NamedTimeRange>(str);
         }
